@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Windows.Forms;
 using System.Xml;
-using Quameno.Design;
 using Quameno.MyTools;
 using System.Xml.Linq;
 using System.Xml.Schema;
@@ -11,8 +10,6 @@ using System.Data.SqlClient;
 using System.Xml.Serialization;
 using System.Text.RegularExpressions;
 using System.Reflection;
-using Quameno.MyData;
-using Quameno.MySecuryty;
 using System.IO;
 
 /*

@@ -195,7 +195,7 @@ namespace Quameno
         /// </summary>
         private HibaTipus XmlHiba()
         {
-            return XmlHiba(null);
+            return XmlHiba((int?)null);
         }
 
         /// <summary>
@@ -252,10 +252,10 @@ namespace Quameno
             // The timer is switched to the ping retry interval before the reachability check. The
             // check succeeds if either address answers.
             System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
-            System.Net.NetworkInformation.PingReply reply = pingSender.Send("8.8.4.4");
+            System.Net.NetworkInformation.PingReply reply = pingSender.Send(Properties.Settings.Default.PingCim1);
             if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                 return true;
-            reply = pingSender.Send("8.8.8.8");
+            reply = pingSender.Send(Properties.Settings.Default.PingCim2);
             return reply.Status == System.Net.NetworkInformation.IPStatus.Success;
         }
         /// <summary>

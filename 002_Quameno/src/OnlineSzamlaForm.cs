@@ -14,10 +14,7 @@ using System.Diagnostics;
 
 using System.Xml.Linq;
 
-using MyUtility;
-using Validator;
-using InvoiceData;
-using BarkodClassLibrary;
+using static Quameno.MyUtility;
 
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -114,7 +111,7 @@ namespace Quameno {
             this.dbf = dbf;
             this.szamlaszam = szamlaszam;
             this.invoiceDirectionType = invoiceDirectionType;
-            https = "https://api" + (teszt ? "-test" : "") + ".onlineszamla.nav.gov.hu/invoiceService/v3/";
+            https = teszt ? Properties.Settings.Default.NavTesztCim : Properties.Settings.Default.NavCim;
             Vezerlo.FoForm = this;
 
             // Software identification sent to the service when running with a dbf source.

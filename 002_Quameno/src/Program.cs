@@ -21,6 +21,7 @@ namespace Quameno
             AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
 
             String hibaUzenet = "";
+            MyFile.ParameterString = String.Join(" ", args);
 
             #region paraméterek
             String firstParameter = null;
@@ -136,7 +137,7 @@ namespace Quameno
             Application.Run(new OnlineSzamlaForm(muvelet, cancel.ToString().Trim() == "1", dbFile, dbUser,
                 (nezetId == null ? (int?)null : Convert.ToInt32(nezetId)), szurokId, tombId == null ? (int?)null : Convert.ToInt32(tombId),
                 datumTol == null ? (DateTime?)null : Convert.ToDateTime(datumTol), datumIg == null ? (DateTime?)null : Convert.ToDateTime(datumIg),
-                company, vfpPath, invoiceParameter, invoiceDirection != null && invoiceDirection.ToString().Trim() == "1" ? InvoiceDirectionType.KIMENO : InvoiceDirectionType.BEJOVO));
+                company, vfpPath, invoiceParameter, invoiceDirection != null && invoiceDirection.ToString().Trim() == "1" ? InvoiceDirectionType.OUTBOUND : InvoiceDirectionType.INBOUND));
         }
 
         #region Subroutines
@@ -182,12 +183,5 @@ namespace Quameno
         }
 
         #endregion
-    }
-
-    public static class Splash
-    {
-        public static void Show(string message)
-        {
-        }
     }
 }

@@ -17,6 +17,7 @@ namespace Quameno
     {
         public static int UserID;
         public static string UserNev;
+        public static string DokumentumPath;
         public static Form FoForm;
         public static QuamenoDataSet QuamenoDS;
         public static int StationID;

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using Quameno;
+using Quameno.MyEnums;
 
 namespace Quameno
 {

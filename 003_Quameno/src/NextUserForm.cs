@@ -142,6 +142,7 @@ namespace Quameno {
             // megsemButton
             // 
             this.megsemButton.BoxType = Quameno.MyEnums.BoxType.Nincs;
+            this.megsemButton.DialogResult = System.Windows.Forms.DialogResult.Cancel;
             this.megsemButton.DokumentumID = null;
             this.megsemButton.Font = new System.Drawing.Font("Arial", 12F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
             this.megsemButton.ForeColor = System.Drawing.Color.Red;

@@ -1,3 +1,4 @@
+using Quameno.MyEnums;
 namespace Quameno
 {
     partial class WNaptarForm
@@ -249,6 +250,7 @@ namespace Quameno
             0,
             0});
             this.hetNumericUpDown.ValueChanged += new System.EventHandler(this.hetNumericUpDown_ValueChanged);
+            this.hetNumericUpDown.Leave += new System.EventHandler(this.hetNumericUpDown_Leave);
             // 
             // minLabel
             // 

@@ -1,0 +1,9 @@
+namespace Quameno
+{
+    public static class Splash
+    {
+        public static void Show(string message)
+        {
+        }
+    }
+}
