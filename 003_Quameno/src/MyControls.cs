@@ -8,7 +8,7 @@ namespace Quameno
     /// <summary>
     /// Shows the ToolTip text of the project's controls on hover. A control gets its own ToolTip
     /// component on the first non-empty text; it goes into the form's container, so it is disposed
-    /// with the form.
+    /// with the form. It shows also over a window that isn't the active one.
     /// </summary>
     internal static class MyToolTip
     {
@@ -19,6 +19,7 @@ namespace Quameno
                 if (String.IsNullOrEmpty(text))
                     return null;
                 toolTip = container != null ? new System.Windows.Forms.ToolTip(container) : new System.Windows.Forms.ToolTip();
+                toolTip.ShowAlways = true;
             }
             toolTip.SetToolTip(control, text);
             return toolTip;
