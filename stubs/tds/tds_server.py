@@ -9,7 +9,8 @@ Usage:
       Listens on 127.0.0.1 (no TLS: pre-login answers ENCRYPT_NOT_SUP), prints one line
       "tds stand-in: ready on 127.0.0.1:PORT ..." when it accepts connections.
   python3 stubs/tds/tds_server.py --load DBNAME FILE.sql [--data DIR]
-      (Re)creates DIR/DBNAME.db from a T-SQL script (batches split on GO lines).
+      (Re)creates DIR/DBNAME.db from a T-SQL script (batches split on GO lines); exit code 1 when a
+      batch failed (each failure is printed).
 
 Environment: TDS_STUB_PORT (1433), TDS_STUB_DATA (stubs/tds/data), TDS_STUB_LOG=1 (each batch and
 its SQLite form to stderr), TDS_STUB_WINDOWS_USER (login name shown for Windows/Kerberos logins).
@@ -17,6 +18,8 @@ its SQLite form to stderr), TDS_STUB_WINDOWS_USER (login name shown for Windows/
 Logins: any SQL login/password is accepted; a Windows (SSPI) login is accepted with whatever token
 the client sends (Mono sends a Kerberos/SPNEGO token; its realm and service name are logged).
 A database name without a file DIR/<name>.db gives SQL Server's "Cannot open database" error.
+SqlDependency.Start gets a database with Service Broker enabled and a queue that never delivers
+(WAITFOR(RECEIVE ...) answers no rows after its TIMEOUT).
 Values are kept in SQLite as: integers, REAL for decimal/float, text for strings, datetimes as
 'YYYY-MM-DD HH:MM:SS.fff' text, bit as 0/1, binary as BLOB. Column types of results come from the
 declared T-SQL types of the source columns (kept as SQLite declared types) and from the expressions.
@@ -28,6 +31,7 @@ import functools
 import math
 import os
 import re
+import select
 import socket
 import socketserver
 import sqlite3
@@ -298,14 +302,12 @@ def parse_decl(s):
             return ('nvarchar', 128, None)
         if p is None:
             n = {'text': -1, 'ntext': -1, 'xml': -1, 'image': -1, 'time': 16, 'timestamp': 8,
-                 'rowversion': 8}.get(base, 30 if base.endswith('char') else 30)
+                 'rowversion': 8}.get(base, 30)
         else:
             n = -1 if p.lower() == 'max' else int(p)
         return (base, n, None)
     if base in INT_TYPES or base in DATE_TYPES or base in ('bit', 'float', 'real', 'uniqueidentifier'):
         return (base, None, None)
-    if base == 'text':
-        return ('text', -1, None)
     return None
 
 
@@ -361,7 +363,7 @@ def combine(a, b):
 
 def arith(op, a, b):
     if a is None:
-        return b if op != '+' or not is_char(b) else b
+        return b
     if b is None:
         return a
     if op == '+' and is_char(a) and is_char(b):
@@ -802,7 +804,7 @@ def render(toks):
 STARTERS = {'SELECT', 'INSERT', 'UPDATE', 'DELETE', 'CREATE', 'DROP', 'ALTER', 'TRUNCATE', 'IF', 'ELSE',
             'DECLARE', 'SET', 'BEGIN', 'END', 'COMMIT', 'ROLLBACK', 'SAVE', 'USE', 'EXEC', 'EXECUTE',
             'WITH', 'PRINT', 'RETURN', 'WHILE', 'RAISERROR', 'THROW', 'MERGE', 'GRANT', 'DENY', 'REVOKE',
-            'GO'}
+            'GO', 'WAITFOR'}
 
 
 def _depth0(cur):
@@ -929,7 +931,7 @@ GVARS = {'@@IDENTITY': 'tsql_scope_identity()', '@@ROWCOUNT': 'tsql_rowcount()',
          '@@SERVERNAME': "'localhost'", '@@FETCH_STATUS': '-1', '@@LANGID': '0', '@@LANGUAGE': "'us_english'",
          '@@DATEFIRST': '7', '@@MAX_PRECISION': '38', '@@OPTIONS': '0'}
 SYS_VIEWS = {'sysobjects': 'sysobjects', 'objects': 'sys_objects', 'tables': 'sys_tables',
-             'columns': 'sys_columns'}
+             'columns': 'sys_columns', 'databases': 'sys_databases'}
 HINTS = {'NOLOCK', 'READUNCOMMITTED', 'UPDLOCK', 'ROWLOCK', 'HOLDLOCK', 'READPAST', 'TABLOCK', 'TABLOCKX',
          'XLOCK', 'PAGLOCK', 'NOWAIT', 'INDEX', 'READCOMMITTED', 'REPEATABLEREAD', 'SERIALIZABLE', 'FORCESEEK'}
 NONOPERAND = {'SELECT', 'WHERE', 'AND', 'OR', 'NOT', 'THEN', 'WHEN', 'ELSE', 'IS', 'IN', 'LIKE', 'ON', 'SET',
@@ -1391,6 +1393,7 @@ class Typer(object):
 
     def select(self, toks, outer=()):
         """[(name, type)] of the first SELECT in toks (type None when unknown)."""
+        toks = select_alias_prepass(toks)
         i = 0
         while i < len(toks) and not kw(toks[i], 'SELECT'):
             if op(toks[i], '('):
@@ -1976,7 +1979,7 @@ def column_def(d, ctx, table_pk):
         i += 1
         if op(at(d, i), '('):
             e = match_paren(d, i)
-            typ += type_text(d[i:e + 1])
+            typ += re.sub(r'(?i)\(\s*max\s*\)', '(-1)', type_text(d[i:e + 1]))
             i = e + 1
     t = parse_decl(typ)
     ident = False
@@ -2187,7 +2190,7 @@ TEMP_VIEWS = [
        FROM main.sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table', 'view') AND m.name NOT LIKE 'sqlite%'""",
 ]
 TEMP_VIEW_NAMES = ('sysobjects', 'sys_objects', 'sys_tables', 'sys_columns', 'information_schema_tables',
-                   'information_schema_columns')
+                   'information_schema_columns', 'sys_databases')
 CMD_SELECT, CMD_INSERT, CMD_DELETE, CMD_UPDATE = 0xC1, 0xC3, 0xC4, 0xC5
 IGNORED_SET = ('ANSI_NULLS', 'ANSI_PADDING', 'ANSI_WARNINGS', 'ANSI_NULL_DFLT_ON', 'ARITHABORT',
                'QUOTED_IDENTIFIER', 'CONCAT_NULL_YIELDS_NULL', 'NUMERIC_ROUNDABORT', 'IDENTITY_INSERT',
@@ -2253,6 +2256,9 @@ class Session(object):
         self._functions(conn)
         for v in TEMP_VIEWS:
             conn.execute(v)
+        conn.execute('CREATE TEMP TABLE sys_databases (database_id int, name nvarchar(128), is_broker_enabled bit, '
+                     'compatibility_level tinyint, collation_name nvarchar(128))')
+        conn.execute("INSERT INTO temp.sys_databases VALUES (5, ?, 1, 150, 'Hungarian_CI_AS')", (name,))
         old = self.conn
         self.conn = conn
         self.db_name = os.path.splitext(os.path.basename(path))[0] if path != ':memory:' else name
@@ -2265,8 +2271,8 @@ class Session(object):
             raise SqlError('USE is not allowed inside a transaction by this stand-in.', 574)
         if db_file(self.data, name) is None and name.lower() not in ('master', 'tempdb'):
             raise SqlError("Database '%s' does not exist. Make sure that the name is entered correctly." % name, 911)
-        temps = self.conn.execute("SELECT name, sql FROM sqlite_temp_master WHERE type = 'table' "
-                                  "AND name NOT LIKE 'sqlite%'").fetchall()
+        temps = [(n, q) for n, q in self.conn.execute("SELECT name, sql FROM sqlite_temp_master WHERE type = 'table' "
+                                                      "AND name NOT LIKE 'sqlite%'").fetchall() if n not in TEMP_VIEW_NAMES]
         saved = [(n, s, self.conn.execute('SELECT * FROM temp.%s' % qid(n)).fetchall()) for n, s in temps]
         olddb = self.db_name
         old = self.open(name)
@@ -2297,7 +2303,8 @@ class Session(object):
             self.tran_desc = 0
         for (n,) in self.conn.execute("SELECT name FROM sqlite_temp_master WHERE type = 'table' "
                                       "AND name NOT LIKE 'sqlite%'").fetchall():
-            self.conn.execute('DROP TABLE temp.%s' % qid(n))
+            if n not in TEMP_VIEW_NAMES:
+                self.conn.execute('DROP TABLE temp.%s' % qid(n))
         self.nocount = False
         if self.db_name != self.login_db:
             old = self.open(self.login_db)
@@ -2699,9 +2706,30 @@ class Session(object):
                 self.params, self.ptypes = saved
                 return
             raise SqlError("Could not find stored procedure '%s'." % nm(st[1]), 2812)
+        if u == 'WAITFOR':
+            return self.do_waitfor(st, ctx, resp)
         if u in ('GRANT', 'DENY', 'REVOKE', 'GO'):
             return
         raise SqlError("Incorrect syntax near '%s'." % st[0].t, 102, 15)
+
+    def do_waitfor(self, st, ctx, resp):
+        """WAITFOR DELAY 'hh:mm:ss' and the Service Broker WAITFOR(RECEIVE ...) of SqlDependency: no
+        change notification ever arrives, so RECEIVE gives no rows after its TIMEOUT."""
+        if kw(at(st, 1), 'DELAY'):
+            d = parse_dt(_s(self.eval_expr(st[2:], ctx)))
+            resp.wait_ms = (d.hour * 3600 + d.minute * 60 + d.second) * 1000 + d.microsecond // 1000 if d else 0
+            return
+        if op(at(st, 1), '(') and kw(at(st, 2), 'RECEIVE'):
+            e = match_paren(st, 1)
+            ms = -1
+            if op(at(st, e + 1), ',') and kw(at(st, e + 2), 'TIMEOUT'):
+                ms = int(self.eval_expr(st[e + 3:], ctx) or 0)
+            resp.wait_ms = ms if ms >= 0 else 60000
+            names = ['message_type_name', 'conversation_handle', 'message_body']
+            resp.rows(names, [('nvarchar', 256, None), ('uniqueidentifier', None, None), ('nvarchar', -1, None)], [])
+            resp.done(CMD_SELECT, 0, nocount=self.nocount)
+            return
+        raise SqlError("Incorrect syntax near 'WAITFOR'.", 102, 15)
 
     def do_declare(self, st, ctx):
         for part in split_commas(st[1:]):
@@ -2831,7 +2859,8 @@ class Session(object):
         resp.done({'INSERT': CMD_INSERT, 'UPDATE': CMD_UPDATE, 'DELETE': CMD_DELETE}[u], n, nocount=self.nocount)
 
     def alter_schema(self, table, fn):
-        """Changes the stored CREATE TABLE text (defaults and constraints only)."""
+        """Changes the stored CREATE TABLE text (defaults and constraints only): fn gets and returns
+        the list of column/constraint definition texts."""
         r = self.conn.execute("SELECT sql FROM main.sqlite_master WHERE type = 'table' AND name = ? COLLATE NOCASE",
                               (table,)).fetchone()
         if not r:
@@ -2839,9 +2868,26 @@ class Session(object):
         sql = r[0]
         p = sql.index('(')
         e = sql.rindex(')')
-        defs = split_commas(tokenize(sql[p + 1:e]))
-        defs = fn(defs)
-        new = sql[:p + 1] + ', '.join(' '.join(_rend(t) for t in d) for d in defs) + sql[e:]
+        defs = []
+        cur = ''
+        d = 0
+        q = None
+        for ch in sql[p + 1:e]:
+            if q:
+                q = None if ch == q else q
+            elif ch in '"\'[':
+                q = ']' if ch == '[' else ch
+            elif ch == '(':
+                d += 1
+            elif ch == ')':
+                d -= 1
+            elif ch == ',' and d == 0:
+                defs.append(cur.strip())
+                cur = ''
+                continue
+            cur += ch
+        defs.append(cur.strip())
+        new = sql[:p + 1] + ', '.join(fn(defs)) + sql[e:]
         ver = self.conn.execute('PRAGMA schema_version').fetchone()[0]
         self.conn.execute('PRAGMA writable_schema=ON')
         try:
@@ -2933,25 +2979,24 @@ class Session(object):
             expr = translate(d[1:fi], ctx)
 
             def add_default(defs):
+                out = []
                 for dd in defs:
-                    if dd and nm(dd[0]).lower() == col:
-                        dd.append(Tok('raw', 'DEFAULT (%s)' % expr))
-                return defs
+                    t0 = tokenize(dd)
+                    if t0 and is_name(t0[0]) and nm(t0[0]).lower() == col:
+                        dd += ' DEFAULT (%s)' % expr
+                    out.append(dd)
+                return out
             self.alter_schema(tname, add_default)
             return
         kind, r = table_constraint(d, ctx)
         if kind in ('PK', 'UNIQUE'):
             self.execute('CREATE UNIQUE INDEX IF NOT EXISTS %s ON %s (%s)' % (qid(tname + '__' + cname), qid(tname), ', '.join(r)))
         elif kind in ('FK', 'CHECK'):
-            self.alter_schema(tname, lambda defs: defs + [[Tok('raw', r)]])
+            self.alter_schema(tname, lambda defs: defs + [r])
 
 
 class BatchReturn(Exception):
     pass
-
-
-def _rend(t):
-    return render([t])
 
 
 def decl_of(t):
@@ -2963,7 +3008,7 @@ def decl_of(t):
     if base in ('text', 'ntext', 'xml', 'image', 'time'):
         return base
     if base in CHAR_TYPES or base in BIN_TYPES:
-        return '%s(%s)' % (base, 'max' if n is None or n < 0 else n)
+        return '%s(%s)' % (base, -1 if n is None or n < 0 else n)
     return base
 
 
@@ -3183,6 +3228,7 @@ class Response(object):
     def __init__(self):
         self.items = []
         self.err = False
+        self.wait_ms = 0
 
     def add(self, b):
         self.items.append(b)
@@ -3535,7 +3581,7 @@ def parse_rpc(d):
 def der_strings(b, out, depth=0):
     """GeneralString values of a DER blob (realm and names of a Kerberos ticket)."""
     i = 0
-    while i < len(b) - 1 and depth < 12 and len(out) < 12:
+    while i < len(b) - 1 and depth < 16 and len(out) < 12:
         tag = b[i]
         ln = b[i + 1]
         i += 2
@@ -3549,7 +3595,7 @@ def der_strings(b, out, depth=0):
         i += ln
         if tag == 0x1B:
             out.append(bytes(v).decode('latin-1'))
-        elif tag & 0x20 or (tag == 0x04 and depth < 4):
+        elif tag & 0x20 or (tag == 0x04 and depth < 6):
             der_strings(v, out, depth + 1)
 
 
@@ -3567,3 +3613,327 @@ def describe_sspi(tok):
         realm = strs[0]
         return 'Kerberos (SPNEGO) ticket for %s@%s' % ('/'.join(strs[1:3]), realm)
     return '%d-byte token' % len(tok)
+
+
+# ---------------------------------------------------------------------------------------------
+# Connections
+# ---------------------------------------------------------------------------------------------
+
+_spid = [50]
+_spid_lock = threading.Lock()
+
+
+class Handler(socketserver.BaseRequestHandler):
+    def setup(self):
+        self.packet_size = 4096
+        self.pkt_id = 1
+        self.sess = None
+        with _spid_lock:
+            _spid[0] += 1
+            self.spid = _spid[0]
+
+    def recv_exact(self, n):
+        buf = bytearray()
+        while len(buf) < n:
+            chunk = self.request.recv(n - len(buf))
+            if not chunk:
+                return None
+            buf += chunk
+        return bytes(buf)
+
+    def read_message(self):
+        data = bytearray()
+        mtype = None
+        first_status = 0
+        while True:
+            h = self.recv_exact(8)
+            if h is None:
+                return None
+            t, status, length = struct.unpack('>BBH', h[:4])
+            body = self.recv_exact(length - 8) if length > 8 else b''
+            if body is None:
+                return None
+            if mtype is None:
+                mtype = t
+                first_status = status
+            data += body
+            if status & 0x01:
+                return mtype, first_status, bytes(data)
+
+    def send(self, data, mtype=4):
+        size = self.packet_size - 8
+        out = bytearray()
+        pos = 0
+        while True:
+            chunk = data[pos:pos + size]
+            pos += size
+            last = pos >= len(data)
+            out += struct.pack('>BBHHBB', mtype, 1 if last else 0, len(chunk) + 8, self.spid, self.pkt_id, 0)
+            out += chunk
+            self.pkt_id = (self.pkt_id + 1) % 256
+            if last:
+                break
+        self.request.sendall(bytes(out))
+
+    def handle(self):
+        try:
+            while True:
+                msg = self.read_message()
+                if msg is None:
+                    break
+                mtype, status, data = msg
+                if mtype == 0x12 and self.sess is None:
+                    self.send(prelogin_reply())
+                elif mtype == 0x10:
+                    if not self.login(data):
+                        break
+                elif self.sess is None:
+                    break
+                elif mtype == 0x06:
+                    if LOG:
+                        log('[%d] attention' % self.spid)
+                    self.send(b'\xFD' + struct.pack('<HHQ', 0x20, 0, 0))
+                else:
+                    if status & 0x18:
+                        self.sess.reset()
+                    resp = Response()
+                    rpc = False
+                    try:
+                        if mtype == 0x01:
+                            sql = bytes(data[skip_all_headers(data):]).decode('utf-16-le')
+                            self.sess.run_batch(sql, resp)
+                        elif mtype == 0x03:
+                            rpc = True
+                            self.rpc(data, resp)
+                        elif mtype == 0x0E:
+                            self.tm(data, resp)
+                        elif mtype == 0x11:
+                            pass
+                        else:
+                            raise SqlError('TDS message type %d is not supported by this stand-in.' % mtype)
+                    except SqlError as e:
+                        self.sess.fail(e, resp)
+                    except Exception as e:
+                        log('internal error: %s' % traceback.format_exc())
+                        self.sess.fail(SqlError('TDS stand-in internal error: %s' % e, 50000), resp)
+                    if resp.wait_ms > 0:
+                        # WAITFOR: until the time is up or the client sends something (attention)
+                        r, _, _ = select.select([self.request], [], [], min(resp.wait_ms, 600000) / 1000.0)
+                        if LOG:
+                            log('[%d] waited, %s' % (self.spid, 'interrupted' if r else 'time is up'))
+                    self.send(resp.finish(rpc))
+        except (ConnectionError, OSError):
+            pass
+        finally:
+            if self.sess is not None:
+                self.sess.close()
+
+    def login(self, d):
+        length, tdsver, pktsize = struct.unpack_from('<III', d, 0)
+        of2 = d[25]
+
+        def field(off):
+            o, n = struct.unpack_from('<HH', d, off)
+            return bytes(d[o:o + 2 * n]).decode('utf-16-le')
+
+        host = field(36)
+        user = field(40)
+        app = field(48)
+        database = field(68)
+        so, sl = struct.unpack_from('<HH', d, 78)
+        if sl == 0xFFFF and len(d) >= 94:
+            sl = struct.unpack_from('<I', d, 90)[0]
+        sspi = d[so:so + sl] if sl else b''
+        integrated = bool(of2 & 0x80)
+        if integrated:
+            login = os.environ.get('TDS_STUB_WINDOWS_USER', 'QUAMENO\\quameno')
+            how = 'Windows login (%s)' % describe_sspi(bytes(sspi))
+            if LOG:
+                log('[%d] SSPI token %s' % (self.spid, bytes(sspi).hex()))
+        else:
+            login = user
+            how = 'SQL login %r' % user
+        self.packet_size = max(512, min(pktsize or 4096, 32767))
+        resp = Response()
+        sess = Session(DATA_DIR, self.spid, login, host, app)
+        try:
+            sess.open(database or 'master')
+        except SqlError as e:
+            log('[%d] %s to %r refused: %s' % (self.spid, how, database, e.msg))
+            resp.error(e.number, e.msg, e.cls, e.state)
+            resp.error(18456, "Login failed for user '%s'." % login, 14, 1)
+            resp.done(0, None, error=True)
+            self.send(resp.finish())
+            return False
+        sess.login_db = sess.db_name
+        log('[%d] %s from %s (%s) to database %s' % (self.spid, how, host, app, sess.db_name))
+        resp.envchange_str(1, sess.db_name, 'master')
+        resp.info(5701, "Changed database context to '%s'." % sess.db_name)
+        resp.envchange_bin(7, COLLATION, b'')
+        resp.envchange_str(2, 'us_english', '')
+        resp.info(5703, 'Changed language setting to us_english.')
+        ver = tdsver if tdsver >> 24 == 0x74 else (tdsver if tdsver >> 24 in (0x70, 0x71, 0x72, 0x73) else 0x74000004)
+        body = b'\x01' + struct.pack('>I', ver) + b_varchar('Microsoft SQL Server') + bytes([15, 0, 0x07, 0xD0])
+        resp.add(b'\xAD' + struct.pack('<H', len(body)) + body)
+        resp.envchange_str(4, str(self.packet_size), '4096')
+        resp.done(0, None)
+        self.send(resp.finish())
+        self.sess = sess
+        return True
+
+    def rpc(self, data, resp):
+        name, params = parse_rpc(data)
+        pname = name.lower().split('.')[-1]
+        if LOG:
+            log('[%d] rpc %s %s' % (self.spid, name, [(p[0], p[2]) for p in params]))
+        if pname == 'sp_reset_connection':
+            self.sess.reset()
+            return
+        if pname != 'sp_executesql':
+            raise SqlError("Could not find stored procedure '%s'." % name, 2812)
+        if not params:
+            raise SqlError("Procedure or function 'sp_executesql' expects parameter '@statement', which was not supplied.", 201)
+        stmt = params[0][2] or ''
+        decl = params[1][2] if len(params) > 1 else ''
+        declared = []
+        for part in split_commas(tokenize(decl or '')):
+            if part and part[0].k == 'var':
+                declared.append((part[0].t.lower(), parse_decl(type_text(part[1:]))))
+        values, types = {}, {}
+        for k, (pn, info, val) in enumerate(params[2:]):
+            name_ = pn.lower() if pn else (declared[k][0] if k < len(declared) else '@p%d' % k)
+            values[name_[1:]] = sqlite_value(val)
+            types[name_] = param_type(info)
+        for dn, dt in declared:
+            if dt is not None:
+                types[dn] = dt
+            values.setdefault(dn[1:], None)
+        self.sess.run_batch(stmt, resp, values, types)
+
+    def tm(self, d, resp):
+        pos = skip_all_headers(d)
+        rtype = struct.unpack_from('<H', d, pos)[0]
+        pos += 2
+        sess = self.sess
+        if rtype == 5:
+            sess.begin(resp)
+        elif rtype in (7, 8):
+            nl = d[pos + 1] if pos + 1 < len(d) else 0
+            flags = d[pos + 1 + 2 * nl] if pos + 1 + 2 * nl < len(d) else 0
+            if rtype == 7:
+                while sess.trancount > 1:
+                    sess.trancount -= 1
+                sess.commit(resp)
+            else:
+                sess.rollback(resp)
+            if flags & 1:
+                sess.begin(resp)
+        elif rtype == 9:
+            pass
+        else:
+            raise SqlError('Distributed transactions are not supported by this stand-in.', 8501)
+        resp.done(0, None)
+
+
+def prelogin_reply():
+    opts = [(0, bytes([15, 0, 0x07, 0xD0, 0, 0])), (1, b'\x02'), (2, b'\x00'), (3, b''), (4, b'\x00')]
+    head = bytearray()
+    body = bytearray()
+    off = 5 * len(opts) + 1
+    for tok, val in opts:
+        head += struct.pack('>BHH', tok, off + len(body), len(val))
+        body += val
+    return bytes(head + b'\xFF' + body)
+
+
+class Server(socketserver.ThreadingTCPServer):
+    allow_reuse_address = True
+    daemon_threads = True
+
+
+DATA_DIR = os.environ.get('TDS_STUB_DATA') or os.path.join(HERE, 'data')
+
+
+def load_script(dbname, path):
+    """--load: (re)creates DATA_DIR/dbname.db and runs the script's GO-separated batches."""
+    os.makedirs(DATA_DIR, exist_ok=True)
+    target = db_file(DATA_DIR, dbname) or os.path.join(DATA_DIR, dbname + '.db')
+    for suffix in ('', '-wal', '-shm', '-journal'):
+        if os.path.exists(target + suffix):
+            os.remove(target + suffix)
+    raw_ = open(path, 'rb').read()
+    if raw_[:2] in (b'\xff\xfe', b'\xfe\xff'):
+        text = raw_.decode('utf-16')
+    else:
+        try:
+            text = raw_.decode('utf-8-sig')
+        except UnicodeDecodeError:
+            text = raw_.decode('cp1250')
+    sess = Session(DATA_DIR, 0, 'loader')
+    sess.open(os.path.splitext(os.path.basename(target))[0], loading=True)
+    sess.login_db = sess.db_name
+    batches = re.split(r'(?im)^\s*GO\s*(?:--.*)?$', text)
+    errors = 0
+    for n, b in enumerate(batches):
+        if not b.strip():
+            continue
+        resp = Response()
+        try:
+            stmts = split_statements(tokenize(b))
+            # USE and CREATE DATABASE in a schema script refer to the database being loaded
+            stmts = [s for s in stmts if not kw(s[0], 'USE') and not (kw(s[0], 'CREATE') and kw(at(s, 1), 'DATABASE'))]
+            sess.run_range(stmts, 0, len(stmts), resp)
+        except (BatchAbort, BatchReturn):
+            pass
+        except SqlError as e:
+            sess.fail(e, resp)
+        for it in resp.items:
+            if isinstance(it, bytes) and it[:1] == b'\xAA':
+                errors += 1
+                msg_len = struct.unpack_from('<H', it, 9)[0]
+                log('batch %d: error: %s\n    %s' % (n + 1, it[11:11 + 2 * msg_len].decode('utf-16-le'),
+                                                      b.strip()[:300].replace('\n', '\n    ')))
+    if sess.trancount:
+        sess.conn.execute('COMMIT')
+    tables = sess.conn.execute("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%'").fetchone()[0]
+    sess.close()
+    log('loaded %s into %s: %d tables, %d errors' % (path, target, tables, errors))
+    return errors
+
+
+def main(argv):
+    global DATA_DIR
+    args = list(argv)
+    port = int(os.environ.get('TDS_STUB_PORT', '1433'))
+    load = None
+    i = 0
+    while i < len(args):
+        a = args[i]
+        if a == '--port':
+            port = int(args[i + 1])
+            i += 2
+        elif a == '--data':
+            DATA_DIR = os.path.abspath(args[i + 1])
+            i += 2
+        elif a == '--load':
+            load = (args[i + 1], args[i + 2])
+            i += 3
+        elif a == '--serve':
+            i += 1
+        else:
+            sys.stderr.write(__doc__)
+            return 2
+    if load:
+        return 1 if load_script(*load) else 0
+    os.makedirs(DATA_DIR, exist_ok=True)
+    srv = Server(('127.0.0.1', port), Handler)
+    print('tds stand-in: ready on 127.0.0.1:%d (data %s)' % (port, DATA_DIR), flush=True)
+    try:
+        srv.serve_forever()
+    except KeyboardInterrupt:
+        pass
+    return 0
+
+
+if __name__ == '__main__':
+    sys.exit(main(sys.argv[1:]))
