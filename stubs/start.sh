@@ -8,7 +8,7 @@ cd "$(dirname "$0")"
 STUBS=$PWD
 mkdir -p run/tds
 bash krb5/setup.sh "$STUBS/run/krb5" > run/env.sh || { echo "krb5 setup failed"; exit 1; }
-echo "export MONO_IOMAP=all" >> run/env.sh
+echo "export MONO_IOMAP=all MONO_THREADS_SUSPEND=hybrid" >> run/env.sh
 . run/env.sh
 [ -f run/tds/Quameno.db ] || python3 tds/tds_server.py --data "$STUBS/run/tds" --load Quameno ../001_Quameno/Database/Quameno.sql > run/load.log 2>&1
 python3 tds/tds_server.py --data "$STUBS/run/tds" > run/tds.log 2>&1 & echo $! > run/tds.pid

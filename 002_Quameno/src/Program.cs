@@ -62,7 +62,7 @@ namespace Quameno
                     Log(hibaUzenet);
                     return;
                 }
-                downloadStart = Convert.ToBoolean(fromDownload);
+                downloadStart = fromDownload.Trim() == "1";
             }
             #endregion
 
