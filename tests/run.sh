@@ -3,6 +3,8 @@
 # Mono, stops the stand-ins and prints "N passed, N failed".
 cd "$(dirname "$0")/.."
 ROOT=$PWD
+# One run at a time on a machine: the stand-ins use fixed ports.
+exec 9>/tmp/quameno-tests.lock && flock 9
 dotnet build Quameno.sln -c Debug -nologo -v q || { echo "0 passed, 1 failed"; exit 1; }
 bash stubs/start.sh || { echo "0 passed, 1 failed"; exit 1; }
 . stubs/run/env.sh
