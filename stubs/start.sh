@@ -13,7 +13,7 @@ echo "export MONO_IOMAP=all MONO_THREADS_SUSPEND=hybrid" >> run/env.sh
 [ -f run/tds/Quameno.db ] || python3 tds/tds_server.py --data "$STUBS/run/tds" --load Quameno ../001_Quameno/Database/Quameno.sql > run/load.log 2>&1
 python3 tds/tds_server.py --data "$STUBS/run/tds" > run/tds.log 2>&1 & echo $! > run/tds.pid
 python3 nav/navstub.py 8081 > run/nav.log 2>&1 & echo $! > run/nav.pid
-python3 -m smtpd -n -c DebuggingServer 127.0.0.1:8025 > run/smtp.log 2>&1 & echo $! > run/smtp.pid
+python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:8025 > run/smtp.log 2>&1 & echo $! > run/smtp.pid
 for port in 1433 8081 8025; do
   for i in $(seq 1 100); do
     (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break

@@ -49,9 +49,9 @@ namespace Quameno
             {
                 try{ conn.Close(); }catch { }
 
-                // Connect Timeout=0 makes Open wait indefinitely instead of failing after the
-                // default timeout.
-                connectionString = "Server=" + server + ";Database=" + adatbazis + ";Integrated Security=true;Connect Timeout=0";
+                // The default Connect Timeout (15 s): a wrong server or database fails with the
+                // message below instead of Open retrying for ever.
+                connectionString = "Server=" + server + ";Database=" + adatbazis + ";Integrated Security=true";
                 conn.ConnectionString = connectionString;
 
                 conn.Open();
@@ -88,7 +88,7 @@ namespace Quameno
             {
                 try{ conn.Close(); }catch { }
 
-                connectionString = "Server=" + server + ";Database=" + adatbazis + ";User ID=" + felhasznalo + ";Password=" + jelszo + ";Connect Timeout=0";
+                connectionString = "Server=" + server + ";Database=" + adatbazis + ";User ID=" + felhasznalo + ";Password=" + jelszo;
                 conn.ConnectionString = connectionString;
 
                 conn.Open();

@@ -671,7 +671,7 @@ namespace Quameno {
                             if (szamlaRow["Arfolyam"] != DBNull.Value)
                                 exchangeRate = Convert.ToDecimal(szamlaRow["Arfolyam"]);
                             else if (Convert.ToDecimal(szamlaRow["Brutto"]) != 0 && szamlaRow["DevizaErt"] != DBNull.Value && Convert.ToDecimal(szamlaRow["DevizaErt"]) != 0)
-                                exchangeRate = Convert.ToDecimal(szamlaRow["Brutto"]) / Convert.ToDecimal(szamlaRow["DevizaErt"]);
+                                exchangeRate = Math.Round(Convert.ToDecimal(szamlaRow["Brutto"]) / Convert.ToDecimal(szamlaRow["DevizaErt"]), 6, MidpointRounding.AwayFromZero);
                             var exchangeRateType = ExchangeRateType(exchangeRate);
                             if (exchangeRateType == null) {
                                 XmlHiba(tmpSzamlaID);
@@ -1103,7 +1103,7 @@ namespace Quameno {
                         }
 
                         var summaryNormal = new XElement(xNamespaceData + "summaryNormal");
-                        var summarySimplified = new XElement(xNamespaceData + "summarySimplified");
+                        var summarySimplified = new List<XElement>();
                         decimal? invoiceNetAmount = 0;
                         decimal? invoiceNetAmountHUF = 0;
                         decimal? invoiceVatAmount = 0;
@@ -1183,11 +1183,11 @@ namespace Quameno {
                                 break;
                             }
                             if (invoiceCategory == InvoiceCategoryType.SIMPLIFIED) {
-                                summarySimplified.Add(
-                                    new XElement(xNamespaceData + "vatContent", afaRovat.Key),
+                                summarySimplified.Add(new XElement(xNamespaceData + "summarySimplified",
+                                    new XElement(xNamespaceData + "vatRate", VatRateValueXElement(afaRovat.Value.itemChoiceType, afaRovat.Value.szazalek, afaRovat.Value.mentesKod)),
                                     new XElement(xNamespaceData + "vatContentGrossAmount", au),
                                     new XElement(xNamespaceData + "vatContentGrossAmountHUF", auft)
-                                );
+                                ));
                             } else {
                                 var vatRateXElement = VatRateValueXElement(afaRovat.Value.itemChoiceType, afaRovat.Value.szazalek, afaRovat.Value.mentesKod);
                                 if (vatRateXElement == null) {

@@ -456,7 +456,7 @@ namespace Quameno
                 new XElement(xNamespaceData + "unitPrice", unitPrice),
                 invoiceCategoryType == InvoiceCategoryType.SIMPLIFIED ?
                 new XElement(xNamespaceData + "lineAmountsSimplified",
-                        new XElement(xNamespaceData + "lineVatRate", afaKulcs),
+                        new XElement(xNamespaceData + "lineVatRate", vatRateXElement),
                         new XElement(xNamespaceData + "lineGrossAmountSimplified", bruttoAr),
                         new XElement(xNamespaceData + "lineGrossAmountSimplifiedHUF", bruttoArFt)
                         ) :

@@ -719,7 +719,7 @@ namespace Quameno
             // server and database names are escaped so the arguments stay intact.
             foreach (DataRow dataRow in dataTable.Rows)
                 Process.Start(
-                    Application.StartupPath + "\\" + Assembly.GetExecutingAssembly().GetName().Name,
+                    Application.StartupPath + "\\" + Assembly.GetExecutingAssembly().GetName().Name + ".exe",
                     $"-operation:\"manageInvoice\" -test:{(teszt ? 1 : 0)} -server:\"{server?.Replace("\"", "\\\"")}\" -database:\"{adatbazis?.Replace("\"", "\\\"")}\" -invoiceID:{dataRow["SzamlaID"]}"
                 );
         }

@@ -582,7 +582,7 @@ namespace Quameno
                     {
                         szamlaResponse = (QueryInvoiceDataResponse)szamlaSerializer.Deserialize(szamlaReader);
 
-                        if (szamlaResponse.invoiceDataResult.compressedContentIndicator)
+                        if (szamlaResponse.invoiceDataResult?.compressedContentIndicator == true)
                         {
                             //Tömörített XML fájl kicsomagolása és átalakítása base64Stringé
                             string decompressed;

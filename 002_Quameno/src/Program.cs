@@ -151,7 +151,7 @@ namespace Quameno
                 // and key token in the requested full name are ignored. Names that are not among
                 // this assembly's references return null, so the normal resolution failure
                 // follows.
-                if (assemblyName.Name == args.Name.Substring(0, args.Name.IndexOf(",")))
+                if (assemblyName.Name == args.Name.Split(',')[0])
                     return MyUtility.AssemblyLoad(assemblyName.Name + ".dll");
             }
             return null;

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.SqlClient;
 using System.IO;
 using System.Windows.Forms;
 
@@ -28,7 +27,7 @@ namespace Quameno
                 hiba = "Hiányzó paraméter!\n\nHasználat: Quameno.exe -server:<szerver> -database:<adatbázis> -user:<felhasználó azonosító>";
             else if (!Int32.TryParse(user, out userID))
                 hiba = "Hibás felhasználó azonosító: " + user;
-            else if (Elerheto(server, adatbazis, ref hiba) && MyData.Kapcsolodas(server, adatbazis, ref hiba))
+            else if (MyData.Kapcsolodas(server, adatbazis, ref hiba))
             {
                 DataRow userDR = MyData.LekerdezesDR("select UserID, UserNev from USERS where UserID = ?", userID);
                 if (userDR == null)
@@ -65,26 +64,6 @@ namespace Quameno
                 if (arg.StartsWith("-" + name + ":", StringComparison.OrdinalIgnoreCase))
                     return arg.Substring(name.Length + 2).Trim().Trim('"').Trim();
             return "";
-        }
-
-        /// <summary>
-        /// MyData connects with Connect Timeout=0, which waits for ever for a server or database that
-        /// can't be reached, so they are tried first with a limited wait (an unpooled connection,
-        /// closed again).
-        /// </summary>
-        private static bool Elerheto(string server, string adatbazis, ref string hiba)
-        {
-            try
-            {
-                using (SqlConnection proba = new SqlConnection("Server=" + server + ";Database=" + adatbazis + ";Integrated Security=true;Connect Timeout=15;Pooling=false"))
-                    proba.Open();
-                return true;
-            }
-            catch (Exception ex)
-            {
-                hiba = "Nem sikerült kapcsolódni az adatbázishoz! Hibás adatbázis vagy szerver név!\n\nError:\n" + ex.Message;
-                return false;
-            }
         }
 
         protected override void OnLoad(EventArgs e)

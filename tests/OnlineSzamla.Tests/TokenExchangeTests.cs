@@ -9,20 +9,11 @@ namespace Quameno.Tesztek
     {
         const string Db = "TokenTeszt";
 
-        static void CegAzonosito(string login, string jelszo)
-        {
-            string hiba = null;
-            Assert.True(MyData.Kapcsolodas("localhost", Db, null, ref hiba), hiba);
-            Assert.True(MyData.KarbantartasBool("UPDATE CEG SET OtSzlaTnev = ?, OtSzlaPass = ?, OtSzlaKey = ?, OtSzlaCky = ?, TokenOk = ?",
-                Teszt.NavAzonositoKodol(login), Teszt.NavAzonositoKodol(jelszo), Teszt.NavAzonositoKodol("5a-1f3c-9e27b4d8c6a0f1e3Q7KX2M9P4R"),
-                Teszt.NavAzonositoKodol("4f8a2c6e1b9d3f7a"), false), MyData.LastException);
-        }
-
         [Fact]
         public void TokenOkBeallitva()
         {
             Teszt.AdatbazisLetrehoz(Db, "alapadatok.sql");
-            CegAzonosito("quamenotech0001", "Teszt.Jelszo.01");
+            NavTeszt.CegAzonosito(Db, "quamenotech0001", "Teszt.Jelszo.01");
             Teszt.OnlineSzamla("-operation:tokenExchangeTest -test:1 -server:localhost -database:" + Db);
             Assert.Equal(true, MyData.LekerdezesErtekBool("SELECT TokenOk FROM CEG"));
         }
@@ -31,11 +22,28 @@ namespace Quameno.Tesztek
         public void HibasJelszoTokenOkHamis()
         {
             Teszt.AdatbazisLetrehoz(Db, "alapadatok.sql");
-            CegAzonosito("quamenotech0001", "Rossz.Jelszo");
+            NavTeszt.CegAzonosito(Db, "quamenotech0001", "Rossz.Jelszo");
             MyData.Karbantartas("UPDATE CEG SET TokenOk = ?", true);
             string log = Teszt.OnlineSzamla("-operation:tokenExchangeTest -test:1 -server:localhost -database:" + Db);
             Assert.Equal(false, MyData.LekerdezesErtekBool("SELECT TokenOk FROM CEG"));
             Assert.Contains("Helytelen authentikációs adatok", log);
+        }
+
+        /// <summary>
+        /// Rossz aláíró kulcs: a NAV INVALID_REQUEST_SIGNATURE hibát ad; a program naplózza, a TokenOk
+        /// hamis, a hibaválasz az ONLINESZ-ben.
+        /// </summary>
+        [Fact]
+        public void HibasAlairoKulcsTokenOkHamis()
+        {
+            Teszt.AdatbazisLetrehoz(Db, "alapadatok.sql");
+            NavTeszt.CegAzonosito(Db, "quamenotech0001", "Teszt.Jelszo.01", "rossz-alairo-kulcs");
+            MyData.Karbantartas("UPDATE CEG SET TokenOk = ?", true);
+            string log = Teszt.OnlineSzamla("-operation:tokenExchangeTest -test:1 -server:localhost -database:" + Db);
+            Assert.Equal(false, MyData.LekerdezesErtekBool("SELECT TokenOk FROM CEG"));
+            Assert.Contains("Helytelen kérés aláírás", log);
+            Assert.Equal("E", MyData.LekerdezesErtek("SELECT FuncCode FROM ONLINESZ WHERE SendType = 'T'"));
+            Assert.Contains("INVALID_REQUEST_SIGNATURE", MyData.LekerdezesErtek("SELECT ReceiveXML FROM ONLINESZ"));
         }
     }
 }
