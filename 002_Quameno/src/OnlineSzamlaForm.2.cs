@@ -355,7 +355,7 @@ namespace Quameno {
 
                 // Every history table must be set to the same moment before any Ertek call for
                 // this invoice. Otherwise the values would come from different points in time.
-                cegHDT.Ido = szlatombHDT.Ido = szallitoHDT.Ido = sznevekHDT.Ido = szolgalHDT.Ido = cikkHDT.Ido = koztertpHDT.Ido = utcakHDT.Ido = orszagHDT.Ido = varosokHDT.Ido = vevoHDT.Ido = cegHDT.Ido = Convert.ToDateTime(szamlaRow["CreTime"]);
+                cegHDT.Ido = szlatombHDT.Ido = szallitoHDT.Ido = sznevekHDT.Ido = szolgalHDT.Ido = cikkHDT.Ido = koztertpHDT.Ido = utcakHDT.Ido = orszagHDT.Ido = varosokHDT.Ido = vevoHDT.Ido = meeHDT.Ido = Convert.ToDateTime(szamlaRow["CreTime"]);
                 szlatombHDT.RekordID = Convert.ToInt32(szamlaRow["TombID"]);
                 var tmpObj = szlatombHDT.Ertek("MegbizoID", szamlaRow["MegbizoID"]);
                 object szallitoNev = null, szallitoIrsz = null, szallitoTelepules = null, szallitoTK = null;
@@ -412,7 +412,7 @@ namespace Quameno {
                         szallitoNev = szallitoNev + " " + tmpObj2.ToString().Trim();
 
                     // A failed address history lookup skips this invoice.
-                    if (!CimHistory(false, szallitoHDT, ref szallitoRow, ref hazszam, ref epulet, ref szint, ref lepcsohaz, ref ajto, ref kistelepules, ref hiba)) continue;
+                    if (!CimHistory(false, szallitoHDT, ref szallitoRow, ref hazszam, ref epulet, ref szint, ref lepcsohaz, ref ajto, ref kistelepules, ref hiba)) { XmlHiba(tmpSzamlaID); continue; }
 
                     szallitoIrsz = szallitoRow["VarosIrsz"];
                     szallitoTelepules = szallitoRow["VarosNev"];
@@ -572,7 +572,7 @@ namespace Quameno {
                             szamlaRow["VevoNev"] = vevoHDT.ErtekTrim("VevoNev", szamlaRow["VevoNev"]);
                             szamlaRow["VevoNevF"] = vevoHDT.ErtekTrim("VevoNevF", szamlaRow["VevoNevF"]);
 
-                            if (!CimHistory(true, vevoHDT, ref szamlaRow, ref vevoHazszam, ref vevoEpulet, ref vevoEmelet, ref vevoLepcsohaz, ref vevoAjto, ref vevoKistelepules, ref hiba)) continue;
+                            if (!CimHistory(true, vevoHDT, ref szamlaRow, ref vevoHazszam, ref vevoEpulet, ref vevoEmelet, ref vevoLepcsohaz, ref vevoAjto, ref vevoKistelepules, ref hiba)) { XmlHiba(tmpSzamlaID); continue; }
                         }
 
                         // A tax number shorter than 8 or longer than 20 characters is dropped

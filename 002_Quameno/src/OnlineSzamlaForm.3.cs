@@ -132,7 +132,7 @@ namespace Quameno
                         // building with false.
                         if (!MyUtility.CimKiKodolas(row[cimveg].ToString(), ref iperel, ref iperrol, ref epulet, ref emelet, ref lph, ref ajto, ref hrsz))
                         {
-                            XmlHiba(szamlaID, "Sikertelen cím kikódolás");
+                            hiba = "Sikertelen cím kikódolás";
                             return false;
                         }
                         // A lot number replaces the house number, so hsz is filled only when no

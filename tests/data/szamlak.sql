@@ -33,8 +33,8 @@ INSERT INTO CIKK (CikkID, CikkNev, MeID, VTSZ, VTSZType) VALUES (1, 'Csavar', 1,
 GO
 INSERT INTO SZOLGAL (SzolgID, SzolgNev, SzolgLeir, SZJ, SzolgKod, MeID, KozvSzolg) VALUES (1, 'Tanácsadás', NULL, '7414', 'TAN', 3, 0)
 GO
--- 1: egyedi számlák, 2: tömbös küldés
-INSERT INTO SZLATOMB (TombID, TombJel, TombAfa, Kozuzemi) VALUES (1, 'A', 'N', 0), (2, 'B', 'N', 0)
+-- 1: egyedi számlák, 2: tömbös küldés, 3: üres (a tesztek ide tesznek egy-egy számlát)
+INSERT INTO SZLATOMB (TombID, TombJel, TombAfa, Kozuzemi) VALUES (1, 'A', 'N', 0), (2, 'B', 'N', 0), (3, 'C', 'N', 0)
 GO
 -- 1: 27/5/0 (TAM) % tételek 10 % kedvezménnyel, 2: egyszerűsített, 3: EUR tárolt árfolyam nélkül,
 -- 4: az 1. módosítója, 5: az 1. stornója, 6: névváltozás előtt készült, 7: magánszemély 0 % (ÁTK),
@@ -75,9 +75,10 @@ INSERT INTO SZTETEL (SztetelID, SzamlaID, Tipus, CikkID, SzolgID, AfaID, Afakulc
 GO
 INSERT INTO ONLINEST (SzamlaID, OnSzlaStat) SELECT SzamlaID, 'K' FROM SZAMLAK
 GO
--- A vevő neve naplózott mező; 2024.02.15-én 'Régi Név Kft.'-ről változott.
-INSERT INTO MLT (Sltid, Tablaid, Tablanev, Mezonev) VALUES (375, 59, 'BIZSOR', 'SztetelID'), (401, 12, 'VEVO', 'VevoNev')
+-- Naplózott mezők: a 2. vevő neve 2024.02.15-én 'Régi Név Kft.'-ről, az 1. mértékegység neve
+-- 2024.01.10-én 'darab'-ról változott.
+INSERT INTO MLT (Sltid, Tablaid, Tablanev, Mezonev) VALUES (375, 59, 'BIZSOR', 'SztetelID'), (401, 12, 'VEVO', 'VevoNev'), (402, 13, 'MEE', 'MeNev')
 GO
-INSERT INTO HISTORY (HistID, Tablaid, Rekordid, Esemeny, Sikertelen, CreTime) VALUES (1, 12, 2, 'J', 0, '2024.02.15 10:00:00')
+INSERT INTO HISTORY (HistID, Tablaid, Rekordid, Esemeny, Sikertelen, CreTime) VALUES (1, 12, 2, 'J', 0, '2024.02.15 10:00:00'), (2, 13, 1, 'J', 0, '2024.01.10 10:00:00')
 GO
-INSERT INTO HISTORYS (HistID, MltID, RegiTartal) VALUES (1, 401, 'Régi Név Kft.')
+INSERT INTO HISTORYS (HistID, MltID, RegiTartal) VALUES (1, 401, 'Régi Név Kft.'), (2, 402, 'darab')

@@ -318,7 +318,7 @@ namespace Quameno.MyTools
             decimal Ertek;
             Ertek = 0;
             // The invariant culture means only '.' is read as the decimal point.
-            if (!decimal.TryParse(szam.ToString(), System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out Ertek))
+            if (!decimal.TryParse(szam.ToString().Replace(",", "."), System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out Ertek))
             {
                 hiba = hibaElo + " túl nagy szám";
                 return false;
@@ -490,6 +490,7 @@ namespace Quameno.MyTools
         private static bool SzamEllenorzes(string szam, bool lehetNegativ, bool lehetTizedes, decimal? minErtek, decimal? maxErtek, string hibaElo, ref string hiba)
         {
             // A lone "-" is not treated as a sign. It later fails the digit check as "nem szám".
+            string eredeti = szam;
             if (szam.Length > 1 && szam[0] == '-')
             {
                 if (!lehetNegativ)
@@ -497,7 +498,7 @@ namespace Quameno.MyTools
                     hiba = hibaElo + " negatív";
                     return false;
                 }
-                // The sign is dropped here, so the remaining checks see only the unsigned digits.
+                // The sign is dropped here, so the digit checks see only the unsigned digits.
                 szam = szam.Substring(1);
             }
 
@@ -535,7 +536,7 @@ namespace Quameno.MyTools
 
             if (minErtek != null || maxErtek != null)
             {
-                decimal mennyiseg = Convert.ToDecimal(szam, System.Globalization.CultureInfo.InvariantCulture);
+                decimal mennyiseg = Convert.ToDecimal(eredeti.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
                 if (minErtek != null && mennyiseg < minErtek)
                 {
                     hiba = hibaElo + " kisebb mint " + minErtek;
