@@ -1,7 +1,6 @@
 using System;
 using System.IO;
-using System.Reflection;
-using System.Windows.Forms;
+using System.Linq;
 using Xunit;
 
 namespace Quameno.Tesztek
@@ -25,29 +24,33 @@ namespace Quameno.Tesztek
         }
 
         /// <summary>
-        /// A napló a program mellett, a program nevén (az adat napló _data végű); egy bejegyzés: idő,
-        /// üzenet, a leghosszabb sornál eggyel rövidebb elválasztó.
+        /// A napló a futó program mellé, a program nevén kerül (az adat napló _data végű), ezért egy kis
+        /// programból hívjuk; egy bejegyzés: idő, üzenet, a leghosszabb sornál eggyel rövidebb elválasztó.
         /// </summary>
         [Fact]
         public void Naplo()
         {
-            string nev = Path.Combine(Application.StartupPath, Assembly.GetEntryAssembly().GetName().Name);
-            foreach (string f in new[] { nev + ".log", nev + "_data.log" })
-                File.Delete(f);
+            string dir = Path.Combine(Path.GetTempPath(), "naplo_teszt");
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Directory.CreateDirectory(dir);
+            File.Copy(Teszt.QuamenoExe, Path.Combine(dir, "Quameno.exe"));
+            File.WriteAllText(Path.Combine(dir, "Naplo.cs"), @"class Naplo { static void Main() {
+                System.Type t = System.Type.GetType(""Quameno.MyFile, Quameno"");
+                t.GetMethod(""Log"").Invoke(null, new object[] { ""Hiba:\nhosszabb sor"", Quameno.LogTipus.Program });
+                t.GetMethod(""Log"").Invoke(null, new object[] { """", Quameno.LogTipus.Program });
+                t.GetMethod(""Log"").Invoke(null, new object[] { ""12ms: SELECT 1"", Quameno.LogTipus.Adat }); } }");
+            string kimenet;
+            Assert.Equal(0, Teszt.Futtat("mcs", "-r:\"" + dir + "/Quameno.exe\" -out:\"" + dir + "/Naplo.exe\" \"" + dir + "/Naplo.cs\"", 120, out kimenet));
+            Assert.Equal(0, Teszt.Futtat("mono", "\"" + dir + "/Naplo.exe\"", 60, out kimenet));
 
-            MyFile.Log("Hiba:\nhosszabb sor", LogTipus.Program);
-            MyFile.Log("", LogTipus.Program);
-            MyFile.Log("12ms: SELECT 1", LogTipus.Adat);
-
-            string[] sorok = File.ReadAllLines(nev + ".log");
+            string[] sorok = File.ReadAllLines(Path.Combine(dir, "Naplo.log"));
             Assert.Equal(6, sorok.Length);
             Assert.True(DateTime.Now - DateTime.ParseExact(sorok[0], "yyyy.MM.dd HH:mm:ss", null) < TimeSpan.FromMinutes(1));
             Assert.Equal(new[] { "Hiba:", "hosszabb sor", new string('-', 11) }, new[] { sorok[1], sorok[2], sorok[3] });
             // Üres üzenetnél az elválasztó hibát dob, amit a Log elnyel: csak idő és üres sor.
             Assert.Equal("", sorok[5]);
-            Assert.Equal(new[] { "12ms: SELECT 1", new string('-', 13) }, new[] { File.ReadAllLines(nev + "_data.log")[1], File.ReadAllLines(nev + "_data.log")[2] });
-            foreach (string f in new[] { nev + ".log", nev + "_data.log" })
-                File.Delete(f);
+            Assert.Equal(new[] { "12ms: SELECT 1", new string('-', 13) }, File.ReadAllLines(Path.Combine(dir, "Naplo_data.log")).Skip(1));
+            Directory.Delete(dir, true);
         }
     }
 }
