@@ -6,7 +6,7 @@ ROOT=$PWD
 # One run at a time on a machine: the stand-ins use fixed ports.
 exec 9>/tmp/quameno-tests.lock && flock 9
 dotnet build Quameno.sln -c Debug -nologo -v q || { echo "0 passed, 1 failed"; exit 1; }
-bash stubs/start.sh || { echo "0 passed, 1 failed"; exit 1; }
+bash stubs/start.sh 9>&- || { echo "0 passed, 1 failed"; exit 1; }
 . stubs/run/env.sh
 RUNNER=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
 mkdir -p tests/out

@@ -228,7 +228,7 @@ namespace Quameno
             this.hetNumericUpDown.Location = new System.Drawing.Point(1138, 68);
             this.hetNumericUpDown.Margin = new System.Windows.Forms.Padding(1);
             this.hetNumericUpDown.Maximum = new decimal(new int[] {
-            53,
+            54,
             0,
             0,
             0});
