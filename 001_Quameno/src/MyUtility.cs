@@ -140,7 +140,7 @@ namespace Quameno
         /// <summary>
         /// "-nev:ertek" paraméter keresése; kétszer megadva vagy kötelezőként hiányozva false
         /// </summary>
-        private static bool ParameterKeres(string[] args, string name, bool required, ref string value, ref string hiba)
+        internal static bool ParameterKeres(string[] args, string name, bool required, ref string value, ref string hiba)
         {
             string[] talalatok = args.Where(x => x.StartsWith("-" + name + ":", StringComparison.OrdinalIgnoreCase)).ToArray();
             if (talalatok.Length > 1)

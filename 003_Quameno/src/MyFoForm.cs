@@ -17,13 +17,13 @@ namespace Quameno
 
         public MyFoForm(string[] args)
         {
-            string server = Parameter(args, "server");
-            string adatbazis = Parameter(args, "database");
-            string user = Parameter(args, "user");
+            string server = null, adatbazis = null, user = null;
             string hiba = "";
             int userID;
 
-            if (server == "" || adatbazis == "" || user == "")
+            if (!MyUtility.ParameterKeres(args, "server", true, ref server, ref hiba)
+                || !MyUtility.ParameterKeres(args, "database", true, ref adatbazis, ref hiba)
+                || !MyUtility.ParameterKeres(args, "user", true, ref user, ref hiba))
                 hiba = "Hiányzó paraméter!\n\nHasználat: Quameno.exe -server:<szerver> -database:<adatbázis> -user:<felhasználó azonosító>";
             else if (!Int32.TryParse(user, out userID))
                 hiba = "Hibás felhasználó azonosító: " + user;
@@ -52,18 +52,6 @@ namespace Quameno
                 hibas = true;
                 MyMessageBox.Show(hiba, "Quameno");
             }
-        }
-
-        /// <summary>
-        /// Value of the option -name:value (name case-insensitive), without enclosing quotes; "" when
-        /// missing.
-        /// </summary>
-        private static string Parameter(string[] args, string name)
-        {
-            foreach (string arg in args)
-                if (arg.StartsWith("-" + name + ":", StringComparison.OrdinalIgnoreCase))
-                    return arg.Substring(name.Length + 2).Trim().Trim('"').Trim();
-            return "";
         }
 
         protected override void OnLoad(EventArgs e)
