@@ -11,5 +11,4 @@ esac
 shift
 [ -f stubs/run/env.sh ] && . stubs/run/env.sh
 export MONO_IOMAP=all
-if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a mono "$EXE" "$@"; fi
 exec mono "$EXE" "$@"

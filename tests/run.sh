@@ -1,16 +1,16 @@
 #!/bin/bash
-# README test command: builds everything, starts the stand-ins, runs all tests under Xvfb with
+# README test command: builds everything, starts the stand-ins (and their Xvfb), runs all tests with
 # Mono, stops the stand-ins and prints "N passed, N failed".
 cd "$(dirname "$0")/.."
 ROOT=$PWD
 # One run at a time on a machine: the stand-ins use fixed ports.
 exec 9>/tmp/quameno-tests.lock && flock 9
 dotnet build Quameno.sln -c Debug -nologo -v q || { echo "0 passed, 1 failed"; exit 1; }
-bash stubs/start.sh 9>&- || { echo "0 passed, 1 failed"; exit 1; }
+env -u DISPLAY bash stubs/start.sh 9>&- || { echo "0 passed, 1 failed"; exit 1; }
 . stubs/run/env.sh
 RUNNER=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
 mkdir -p tests/out
-xvfb-run -a -s "-screen 0 1280x1024x24" mono "$RUNNER" \
+mono "$RUNNER" \
   tests/OnlineSzamla.Tests/bin/Debug/net48/OnlineSzamla.Tests.dll \
   tests/Quameno.Tests/bin/Debug/net48/Quameno.Tests.dll \
   -parallel none -xml tests/out/results.xml "$@"

@@ -10,7 +10,7 @@
 #   python3 stubs/nav/navstub.py [port] [--page-size N] [--state FILE]
 #   base URL: http://127.0.0.1:8081/invoiceService/v3/     readiness: GET / -> 200
 #
-# Python 3 standard library only (AES-128 is in aes128.py beside this file).
+# Python 3 standard library, and the `cryptography` package (Debian: python3-cryptography) for AES.
 
 import argparse
 import base64
@@ -30,9 +30,8 @@ import uuid
 import xml.etree.ElementTree as ET
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
-sys.dont_write_bytecode = True   # no __pycache__ in the work tree
-sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
-import aes128  # noqa: E402
+from cryptography.hazmat.primitives import padding
+from cryptography.hazmat.primitives.ciphers import Cipher, algorithms, modes
 
 API = "http://schemas.nav.gov.hu/OSA/3.0/api"
 COMMON = "http://schemas.nav.gov.hu/NTCA/1.0/common"
@@ -370,7 +369,9 @@ def op_token_exchange(state, root):
     now = utcnow()
     to = now + datetime.timedelta(seconds=TOKEN_VALIDITY)
     state.tokens[token] = {"login": u["login"], "to": to, "used": False}
-    enc = aes128.encrypt_ecb_pkcs7(u["exchangeKey"].encode("utf-8"), token.encode("utf-8"))
+    padder = padding.PKCS7(128).padder()
+    encryptor = Cipher(algorithms.AES(u["exchangeKey"].encode("utf-8")), modes.ECB()).encryptor()
+    enc = encryptor.update(padder.update(token.encode("utf-8")) + padder.finalize()) + encryptor.finalize()
     res = response("TokenExchangeResponse", request_id, root)
     sub(res, a("encodedExchangeToken"), base64.b64encode(enc).decode("ascii"))
     sub(res, a("tokenValidityFrom"), timestamp(now))
