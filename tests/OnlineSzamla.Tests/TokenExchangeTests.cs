@@ -12,9 +12,11 @@ namespace Quameno.Tesztek
         [Fact]
         public void TokenOkBeallitva()
         {
+            // a minta adatbázis saját, titkosítva tárolt teszt azonosítóival (alapadatok.sql)
             Teszt.AdatbazisLetrehoz(Db, "alapadatok.sql");
-            NavTeszt.CegAzonosito(Db, "quamenotech0001", "Teszt.Jelszo.01");
             Teszt.OnlineSzamla("-operation:tokenExchangeTest -test:1 -server:localhost -database:" + Db);
+            string hiba = null;
+            Assert.True(MyData.Kapcsolodas("localhost", Db, null, ref hiba), hiba);
             Assert.Equal(true, MyData.LekerdezesErtekBool("SELECT TokenOk FROM CEG"));
         }
 
