@@ -15,8 +15,10 @@ Usage:
 Environment: TDS_STUB_PORT (1433), TDS_STUB_DATA (stubs/tds/data), TDS_STUB_LOG=1 (each batch and
 its SQLite form to stderr), TDS_STUB_WINDOWS_USER (login name shown for Windows/Kerberos logins).
 
-Logins: any SQL login/password is accepted; a Windows (SSPI) login is accepted with whatever token
-the client sends (Mono sends a Kerberos/SPNEGO token; its realm and service name are logged).
+Logins: an SQL login must match a "login password" line of stubs/tds/logins.txt, otherwise it is
+refused with SQL Server's error 18456 ("Login failed for user '<login>'."); a Windows (SSPI) login is
+accepted with whatever token the client sends (Mono sends a Kerberos/SPNEGO token; its realm and
+service name are logged).
 A database name without a file DIR/<name>.db gives SQL Server's "Cannot open database" error.
 SqlDependency.Start gets a database with Service Broker enabled and a queue that never delivers
 (WAITFOR(RECEIVE ...) answers no rows after its TIMEOUT).
@@ -3619,6 +3621,31 @@ def describe_sspi(tok):
 # Connections
 # ---------------------------------------------------------------------------------------------
 
+LOGINS = os.path.join(HERE, 'logins.txt')
+
+
+def password(d):
+    """The LOGIN7 password (MS-TDS 2.2.6.4): the client swapped each byte's nibbles, then XORed 0xA5."""
+    o, n = struct.unpack_from('<HH', d, 44)
+    return bytes((c ^ 0xA5) >> 4 | (c ^ 0xA5) << 4 & 0xF0 for c in d[o:o + 2 * n]).decode('utf-16-le', 'replace')
+
+
+def sql_login_ok(user, pwd):
+    """SQL Server authentication: a "login password" line of logins.txt (login case-insensitive)."""
+    try:
+        lines = open(LOGINS, encoding='utf-8').read().splitlines()
+    except OSError:
+        return False
+    for line in lines:
+        parts = line.strip().split(None, 1)
+        if parts and not parts[0].startswith('#') and parts[0].lower() == user.lower():
+            return len(parts) == 2 and parts[1] == pwd
+    return False
+
+
+_spid = [50]
+_spid_lock = threading.Lock()
+
 _spid = [50]
 _spid_lock = threading.Lock()
 
@@ -3755,6 +3782,12 @@ class Handler(socketserver.BaseRequestHandler):
             how = 'SQL login %r' % user
         self.packet_size = max(512, min(pktsize or 4096, 32767))
         resp = Response()
+        if not integrated and not sql_login_ok(user, password(d)):
+            log('[%d] %s refused: unknown login or wrong password' % (self.spid, how))
+            resp.error(18456, "Login failed for user '%s'." % login, 14, 1)
+            resp.done(0, None, error=True)
+            self.send(resp.finish())
+            return False
         sess = Session(DATA_DIR, self.spid, login, host, app)
         try:
             sess.open(database or 'master')

@@ -31,6 +31,15 @@ namespace Quameno.Tesztek
             Assert.Equal(0, MyData.LekerdezesErtekInt("SELECT COUNT(*) FROM USERS"));
         }
 
+        [Fact]
+        public void HibasSqlJelszo()
+        {
+            // Rossz jelszó: a szerver 18456-os hibával elutasítja a bejelentkezést.
+            string hiba = null;
+            Assert.False(MyData.Kapcsolodas("localhost", Db, "sa", "rossz", ref hiba));
+            Assert.Contains("Login failed for user 'sa'", hiba);
+        }
+
         [Theory]
         [InlineData("127.0.0.1,1", Db)]
         [InlineData("localhost", "NincsIlyenAdatbazis")]
