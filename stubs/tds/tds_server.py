@@ -6,7 +6,7 @@
 """TDS (MS-TDS 7.x) stand-in for SQL Server on SQLite.
 
 Usage:
-  python3 stubs/tds/tds_server.py [--serve] [--port 1433] [--data DIR]
+  python3 stubs/tds/tds_server.py [--port 1433] [--data DIR]
       Listens on 127.0.0.1 (no TLS: pre-login answers ENCRYPT_NOT_SUP), prints one line
       "tds stand-in: ready on 127.0.0.1:PORT ..." when it accepts connections.
   python3 stubs/tds/tds_server.py --load DBNAME FILE.sql [--data DIR]
@@ -165,14 +165,11 @@ def f_datediff(part, a, b):
 # ---------------------------------------------------------------------------------------------
 
 INT_TYPES = {'tinyint': 1, 'smallint': 2, 'int': 4, 'bigint': 8}
-DEC_TYPES = ('decimal', 'numeric', 'money', 'smallmoney')
-DATE_TYPES = ('datetime', 'smalldatetime', 'date', 'datetime2', 'datetimeoffset')
-CHAR_TYPES = ('varchar', 'nvarchar', 'char', 'nchar', 'text', 'ntext', 'xml', 'sysname', 'time')
-BIN_TYPES = ('varbinary', 'binary', 'image', 'timestamp', 'rowversion')
-PRECEDENCE = ['datetimeoffset', 'datetime2', 'datetime', 'smalldatetime', 'date', 'time', 'float', 'real',
-              'decimal', 'numeric', 'money', 'smallmoney', 'bigint', 'int', 'smallint', 'tinyint', 'bit',
-              'ntext', 'text', 'image', 'uniqueidentifier', 'xml', 'nvarchar', 'nchar', 'sysname',
-              'varchar', 'char', 'varbinary', 'binary', 'timestamp', 'rowversion']
+DATE_TYPES = ('datetime', 'date')
+CHAR_TYPES = ('varchar', 'nvarchar', 'char', 'nchar')
+BIN_TYPES = ('varbinary', 'binary')
+PRECEDENCE = ['datetime', 'date', 'float', 'decimal', 'bigint', 'int', 'smallint', 'tinyint', 'bit',
+              'uniqueidentifier', 'nvarchar', 'nchar', 'varchar', 'char', 'varbinary', 'binary']
 
 DECL_RE = re.compile(r'^\s*\[?(\w+)\]?(?:\s+\w+)?\s*(?:\(\s*(max|-?\d+)\s*(?:,\s*(\d+))?\s*\))?', re.I)
 
@@ -191,22 +188,17 @@ def parse_decl(s):
         return ('decimal', int(p) if p else 18, int(sc) if sc else 0)
     if base in CHAR_TYPES or base in BIN_TYPES:
         if p is None:
-            n = {'text': -1, 'ntext': -1, 'xml': -1, 'image': -1, 'time': 16, 'timestamp': 8,
-                 'rowversion': 8}.get(base, 30)
+            n = 30
         else:
             n = -1 if p.lower() == 'max' else int(p)
         return (base, n, None)
-    if base in INT_TYPES or base in DATE_TYPES or base in ('bit', 'float', 'real', 'uniqueidentifier'):
+    if base in INT_TYPES or base in DATE_TYPES or base in ('bit', 'float', 'uniqueidentifier'):
         return (base, None, None)
     return None
 
 
 def is_char(t):
     return t is not None and t[0] in CHAR_TYPES
-
-
-def is_num(t):
-    return t is not None and (t[0] in INT_TYPES or t[0] in DEC_TYPES or t[0] in ('bit', 'float', 'real'))
 
 
 def dec_of(t):
@@ -321,7 +313,7 @@ def _cast(v, t):
             s = v
         else:
             s = fmt_num(v)
-        if n is not None and n > 0 and base not in ('text', 'ntext', 'xml'):
+        if n is not None and n > 0:
             s = s[:n]
         return s
     if base in BIN_TYPES:
@@ -1181,7 +1173,7 @@ def column_def(d, ctx, table_pk):
     if ident:
         return '%s INTEGER PRIMARY KEY AUTOINCREMENT' % qid(name), name, True
     sql = qid(name) + (' ' + typ if typ else '')
-    if t is not None and t[0] in CHAR_TYPES and t[0] not in ('xml', 'time'):
+    if t is not None and t[0] in CHAR_TYPES:
         sql += ' COLLATE NOCASE'
     if cons:
         sql += ' ' + ' '.join(cons)
@@ -1256,20 +1248,15 @@ def db_file(data, name):
 
 
 class Session(object):
-    def __init__(self, data, spid, login, host='', app=''):
+    def __init__(self, data, spid):
         self.data = data
         self.spid = spid
-        self.login = login
-        self.host = host
-        self.app = app
         self.conn = None
         self.db_name = None
         self.login_db = None
         self.trancount = 0
         self.tran_desc = 0
         self.scope_identity = None
-        self.rowcount = 0
-        self.nocount = False
         self.udf_error = None
         self.params = {}
         self.ptypes = {}
@@ -1329,7 +1316,6 @@ class Session(object):
                                       "AND name NOT LIKE 'sqlite%'").fetchall():
             if n not in TEMP_VIEW_NAMES:
                 self.conn.execute('DROP TABLE temp.%s' % qid(n))
-        self.nocount = False
         if self.db_name != self.login_db:
             old = self.open(self.login_db)
             old.close()
@@ -1559,7 +1545,7 @@ class Session(object):
             resp.wait_ms = ms if ms >= 0 else 60000
             names = ['message_type_name', 'conversation_handle', 'message_body']
             resp.rows(names, [('nvarchar', 256, None), ('uniqueidentifier', None, None), ('nvarchar', -1, None)], [])
-            resp.done(CMD_SELECT, 0, nocount=self.nocount)
+            resp.done(CMD_SELECT, 0)
             return
         raise SqlError("Incorrect syntax near 'WAITFOR'.", 102, 15)
 
@@ -1587,8 +1573,7 @@ class Session(object):
             if LOG:
                 log('[%d]   type inference failed: %s' % (self.spid, traceback.format_exc()))
         resp.rows(names, types, rows)
-        self.rowcount = len(rows)
-        resp.done(CMD_SELECT, len(rows), nocount=self.nocount)
+        resp.done(CMD_SELECT, len(rows))
 
     def do_dml(self, st, ctx, resp, u):
         toks = list(st)
@@ -1598,8 +1583,7 @@ class Session(object):
             parts, _ = name_parts(toks, 2)
             if n > 0 and self.has_identity(nm(obj_parts(parts)[-1])):
                 self.scope_identity = cur.lastrowid
-        self.rowcount = n
-        resp.done({'INSERT': CMD_INSERT, 'UPDATE': CMD_UPDATE, 'DELETE': CMD_DELETE}[u], n, nocount=self.nocount)
+        resp.done({'INSERT': CMD_INSERT, 'UPDATE': CMD_UPDATE, 'DELETE': CMD_DELETE}[u], n)
 
     def do_ddl(self, st, ctx, resp, u):
         v = st[1].t.upper() if st[1].k == 'id' else ''
@@ -1692,8 +1676,6 @@ def wire_of(t, vals):
         return ('dec', n or 18, s or 0)
     if base == 'float':
         return ('flt', 8, None)
-    if base == 'real':
-        return ('flt', 4, None)
     if base in DATE_TYPES:
         return ('dt', 8, None)
     if base == 'uniqueidentifier':
@@ -1702,7 +1684,7 @@ def wire_of(t, vals):
         if n is None or n <= 0 or n > 8000 or any(isinstance(v, (bytes, str)) and len(v) > n for v in vals):
             n = -1
         return ('bin', n, None)
-    if n is None or n <= 0 or n > 4000 or base in ('text', 'ntext', 'xml') or \
+    if n is None or n <= 0 or n > 4000 or \
             any(v is not None and len(_s(v)) > n for v in vals):
         n = -1
     return ('str', n, None)
@@ -1770,8 +1752,8 @@ class Response(object):
     def add(self, b):
         self.items.append(b)
 
-    def done(self, cmd, count, error=False, nocount=False):
-        self.items.append(('done', cmd, None if nocount else count, error))
+    def done(self, cmd, count, error=False):
+        self.items.append(('done', cmd, count, error))
         if error:
             self.err = True
 
@@ -2199,7 +2181,7 @@ class Handler(socketserver.BaseRequestHandler):
             resp.done(0, None, error=True)
             self.send(resp.finish())
             return False
-        sess = Session(DATA_DIR, self.spid, login, host, app)
+        sess = Session(DATA_DIR, self.spid)
         try:
             sess.open(database or 'master')
         except SqlError as e:
@@ -2294,7 +2276,7 @@ def load_script(dbname, path):
         if os.path.exists(target + suffix):
             os.remove(target + suffix)
     text = open(path, 'rb').read().decode('utf-8-sig')
-    sess = Session(DATA_DIR, 0, 'loader')
+    sess = Session(DATA_DIR, 0)
     sess.open(os.path.splitext(os.path.basename(target))[0], loading=True)
     sess.login_db = sess.db_name
     batches = re.split(r'(?im)^\s*GO\s*(?:--.*)?$', text)
@@ -2341,8 +2323,6 @@ def main(argv):
         elif a == '--load':
             load = (args[i + 1], args[i + 2])
             i += 3
-        elif a == '--serve':
-            i += 1
         else:
             sys.stderr.write(__doc__)
             return 2
