@@ -5,9 +5,9 @@
 # out exchange tokens encrypted with the user's exchange key (AES-128-ECB, valid 300 s, used once),
 # keeps the invoices of manageInvoice under new transaction ids and answers queryTransactionStatus,
 # queryInvoiceData, queryInvoiceDigest and queryTaxpayer (taxpayers.json plus the parties of the
-# invoices it received) from them. State lives in memory (optionally in a JSON state file).
+# invoices it received) from them. State lives in memory.
 #
-#   python3 stubs/nav/navstub.py [port] [--page-size N] [--state FILE]
+#   python3 stubs/nav/navstub.py [port] [--page-size N]
 #   base URL: http://127.0.0.1:8081/invoiceService/v3/     readiness: GET / -> 200
 #
 # Python 3 standard library, and the `cryptography` package (Debian: python3-cryptography) for AES.
@@ -139,7 +139,7 @@ def random_id(n):
 # ---------------------------------------------------------------- data files and state
 
 class State:
-    def __init__(self, users_file, taxpayers_file, state_file, page_size):
+    def __init__(self, users_file, taxpayers_file, page_size):
         with open(users_file, encoding="utf-8") as f:
             users = json.load(f)
         self.users = {}
@@ -152,21 +152,9 @@ class State:
         with open(taxpayers_file, encoding="utf-8") as f:
             self.taxpayers = json.load(f)
         self.page_size = page_size
-        self.state_file = state_file
         self.lock = threading.Lock()
         self.tokens = {}        # token -> {"login", "to", "used"}
         self.transactions = {}  # transactionId -> {"taxNumber", "login", "insdate", "invoices": [..]}
-        if state_file and os.path.exists(state_file):
-            with open(state_file, encoding="utf-8") as f:
-                self.transactions = json.load(f)["transactions"]
-
-    def save(self):
-        if self.state_file:
-            os.makedirs(os.path.dirname(os.path.abspath(self.state_file)), exist_ok=True)
-            tmp = self.state_file + ".tmp"
-            with open(tmp, "w", encoding="utf-8") as f:
-                json.dump({"transactions": self.transactions}, f)
-            os.replace(tmp, self.state_file)
 
     def accepted(self):
         """Every invoice (each batch invoice on its own) the service accepted, in arrival order."""
@@ -411,7 +399,6 @@ def op_manage_invoice(state, root):
         rec = process_invoice(state, u["taxNumber"], operation, data, compressed)
         rec["index"] = index
         tr["invoices"].append(rec)
-    state.save()
     res = response("ManageInvoiceResponse", request_id, root)
     sub(res, a("transactionId"), tr_id)
     return res
@@ -691,9 +678,8 @@ def main():
     p.add_argument("--page-size", type=int, default=100, help="invoiceDigest entries per page")
     p.add_argument("--users", default=os.path.join(HERE, "users.json"))
     p.add_argument("--taxpayers", default=os.path.join(HERE, "taxpayers.json"))
-    p.add_argument("--state", default=None, help="JSON file keeping the received invoices across restarts")
     args = p.parse_args()
-    Handler.state = State(args.users, args.taxpayers, args.state, max(1, args.page_size))
+    Handler.state = State(args.users, args.taxpayers, max(1, args.page_size))
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     server.daemon_threads = True
     print("NAV stand-in ready: http://127.0.0.1:%d%s" % (args.port, PATH_PREFIX), flush=True)
