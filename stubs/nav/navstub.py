@@ -676,10 +676,8 @@ def main():
     p = argparse.ArgumentParser(description="NAV Online Invoice service (API 3.0) stand-in")
     p.add_argument("port", nargs="?", type=int, default=8081)
     p.add_argument("--page-size", type=int, default=100, help="invoiceDigest entries per page")
-    p.add_argument("--users", default=os.path.join(HERE, "users.json"))
-    p.add_argument("--taxpayers", default=os.path.join(HERE, "taxpayers.json"))
     args = p.parse_args()
-    Handler.state = State(args.users, args.taxpayers, max(1, args.page_size))
+    Handler.state = State(os.path.join(HERE, "users.json"), os.path.join(HERE, "taxpayers.json"), max(1, args.page_size))
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     server.daemon_threads = True
     print("NAV stand-in ready: http://127.0.0.1:%d%s" % (args.port, PATH_PREFIX), flush=True)

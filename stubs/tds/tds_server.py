@@ -496,6 +496,19 @@ def split_commas(toks):
     return parts
 
 
+def cast_as(toks):
+    """Index of the AS of CAST(expr AS type) among the tokens inside the parentheses."""
+    d, asi = 0, None
+    for k, t in enumerate(toks):
+        if op(t, '('):
+            d += 1
+        elif op(t, ')'):
+            d -= 1
+        elif d == 0 and kw(t, 'AS'):
+            asi = k
+    return asi
+
+
 def qid(name):
     return '"' + name.replace('"', '""') + '"'
 
@@ -729,15 +742,7 @@ def call(parts, toks, j, ctx):
         a = args()
         return raw('tsql_xmlvalue(%s, %s, %s, %s)' % (obj, a[0], a[1], sqlstr(ctx.nsmap))), e + 1
     if fname == 'CAST':
-        d = 0
-        asi = None
-        for k, t in enumerate(inner):
-            if op(t, '('):
-                d += 1
-            elif op(t, ')'):
-                d -= 1
-            elif d == 0 and kw(t, 'AS'):
-                asi = k
+        asi = cast_as(inner)
         return raw('tsql_cast(%s, %s)' % (translate(inner[:asi], ctx), sqlstr(type_text(inner[asi + 1:])))), e + 1
     if fname == 'CONVERT':
         ps = split_commas(inner)
@@ -1037,16 +1042,7 @@ class _ExprTyper(object):
             return self.sub(args[k]) if k < len(args) and args[k] and not op(args[k][0], '*') else None
 
         if fname == 'CAST':
-            d = 0
-            asi = None
-            for k, t in enumerate(inner):
-                if op(t, '('):
-                    d += 1
-                elif op(t, ')'):
-                    d -= 1
-                elif d == 0 and kw(t, 'AS'):
-                    asi = k
-            return parse_decl(type_text(inner[asi + 1:]))
+            return parse_decl(type_text(inner[cast_as(inner) + 1:]))
         if fname in FUNC_TYPES:
             return FUNC_TYPES[fname]
         if fname == 'ISNULL':
