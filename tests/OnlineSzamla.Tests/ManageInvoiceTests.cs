@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -119,6 +120,21 @@ namespace Quameno.Tesztek
             Assert.Equal(3, MyData.LekerdezesErtekInt("SELECT COUNT(*) FROM ONLINESS"));
             Assert.Equal(1, MyData.LekerdezesErtekInt("SELECT COUNT(DISTINCT OnSzlaTrID) FROM ONLINEST WHERE SzamlaID IN (11,12,13)"));
             SzamlaTeszt.VarOK(11, 12, 13);
+        }
+
+        /// <summary>
+        /// Az eredeti befogadása után a program a módosítót és a stornót egyszerre, külön
+        /// folyamatokban küldi; kapcsolódáskor egyik sem ír user.config-ot (a többi olvasását rontaná).
+        /// </summary>
+        [Fact]
+        public void ModositoEsStornoKulonFolyamatokban()
+        {
+            DateTime kezdet = DateTime.UtcNow.AddSeconds(-1);
+            SzamlaTeszt.Adatbazis(Db);
+            SzamlaTeszt.Futtat(Db, "-operation:manageInvoice -invoiceID:1");
+            SzamlaTeszt.VarOK(1, 4, 5);
+            string mappa = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OnlineSzamla");
+            Assert.Empty(Directory.Exists(mappa) ? Directory.GetFiles(mappa, "user.config", SearchOption.AllDirectories).Where(f => File.GetLastWriteTimeUtc(f) > kezdet) : new string[0]);
         }
 
         [Fact]

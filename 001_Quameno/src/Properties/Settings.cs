@@ -18,12 +18,12 @@ namespace Quameno.Properties
         /// <summary>
         /// Az utolsó sikeres kapcsolódás OLE DB formája; a TableAdapterek ezt használják.
         /// </summary>
-        [UserScopedSetting]
+        [ApplicationScopedSetting]
+        [SpecialSetting(SpecialSetting.ConnectionString)]
         [DefaultSettingValue("")]
         public string QuamenoConnectionString
         {
             get { return (string)this["QuamenoConnectionString"]; }
-            set { this["QuamenoConnectionString"] = value; }
         }
 
         /// <summary>
