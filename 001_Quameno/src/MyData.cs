@@ -5,12 +5,13 @@ using System.Data.SqlClient;
 using System.Threading;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
+using System.Runtime.CompilerServices;
 
 namespace Quameno
 {
     /// <summary>
     /// Static data-access layer sharing one connection, one adapter and one transaction across all
-    /// callers, so calls must not overlap.
+    /// callers; the calls that use the shared command run one at a time.
     /// </summary>
     public static class MyData
     {
@@ -113,6 +114,7 @@ namespace Quameno
             set
             {
                 conn.ChangeDatabase(value);
+                adatbazis = value;
             }
         }
 
@@ -143,6 +145,7 @@ namespace Quameno
         /// Outside a transaction a failed call is retried once after one second. Inside a
         /// transaction it is not retried, since the failure may have left the transaction unusable.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static Int32 Karbantartas(String sql, params Object[] param)
         {
             // Read before the call so the retry decision reflects the state at entry.
@@ -232,6 +235,7 @@ namespace Quameno
                 try { conn.Close(); }
                 catch { }
                 conn.Open();
+                conn.ChangeDatabase(adatbazis);
             }
             return true;
         }
@@ -254,6 +258,7 @@ namespace Quameno
         /// Returns the first column of the first row, null on failure, or DBNull when the value is
         /// SQL NULL. Retry rules are the same as in Karbantartas.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static Object LekerdezesErtekObject(String sql, params Object[] param)
         {
             Boolean tranz = adapter.SelectCommand.Transaction != null;
@@ -360,6 +365,7 @@ namespace Quameno
         /// Retries once only when called on the main thread and outside a transaction. On other
         /// threads the retry is skipped and the first error is returned as null.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static DataSet LekerdezesDS(String sql, params Object[] param)
         {
             Boolean tranz = adapter.SelectCommand.Transaction != null;
@@ -443,7 +449,7 @@ namespace Quameno
            
             Karbantartas(sql);
             
-            return LekerdezesErtekObject("SELECT OBJECT_ID(?)", "tempdb.." + tableName) != DBNull.Value;
+            return (LekerdezesErtekObject("SELECT OBJECT_ID(?)", "tempdb.." + tableName) ?? DBNull.Value) != DBNull.Value;
         }
 
         public static Boolean TempTablaUrit(String tablaNev)

@@ -19,13 +19,13 @@ namespace Quameno
         
         public static void WriteFile(String path, String szoveg, Boolean tordeles)
         {
-            // CreateText overwrites any existing file. The writer is not disposed if writing
+            // CreateText overwrites any existing file. The writer is disposed even if writing
             // throws.
-            TextWriter writer = File.CreateText(path);
+            using TextWriter writer = File.CreateText(path);
             if (tordeles)
             {
-                // Splitting on '\n' leaves any '\r' at the end of each part.
-                String[] splitter = szoveg.Split('\n');
+                // Windows line breaks are split as one, so no '\r' is left at the end of a part.
+                String[] splitter = szoveg.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
                 foreach (String str in splitter)
                     writer.WriteLine(str);
             }

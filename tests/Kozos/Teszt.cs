@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
+using Xunit;
 
 namespace Quameno.Tesztek
 {
@@ -92,6 +94,19 @@ namespace Quameno.Tesztek
                 fs.Seek(Math.Min(kezdet, fs.Length), SeekOrigin.Begin);
                 return new StreamReader(fs, Encoding.UTF8).ReadToEnd();
             }
+        }
+
+        /// <summary>
+        /// A MyData két mellékszálon egyszerre, szálanként 100 lekérdezéssel (ott a LekerdezesDS nem
+        /// próbálja újra): egy percen belül mindegyik a saját lekérdezésének eredményét kapja.
+        /// </summary>
+        public static void KetSzalEgyszerre()
+        {
+            Task<int?[]>[] szalak = Enumerable.Range(0, 2).Select(szal => Task.Factory.StartNew(() =>
+                Enumerable.Range(szal * 1000, 100).Select(i => MyData.LekerdezesDR("SELECT ?", i)?[0] as int?).ToArray(), TaskCreationOptions.LongRunning)).ToArray();
+            Assert.True(Task.WaitAll(szalak, 60000), "A lekérdezések nem értek véget egy perc alatt");
+            Assert.Equal(Enumerable.Range(0, 100).Cast<int?>(), szalak[0].Result);
+            Assert.Equal(Enumerable.Range(1000, 100).Cast<int?>(), szalak[1].Result);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Diagnostics;
+using System.IO;
 using Xunit;
 
 namespace Quameno.Tesztek
@@ -29,6 +30,22 @@ namespace Quameno.Tesztek
             Assert.Equal(2, MyData.LekerdezesErtekInt("SELECT COUNT(*) FROM USERS"));
             MyData.AdatbazisValtas = "MyDataMasik";
             Assert.Equal(0, MyData.LekerdezesErtekInt("SELECT COUNT(*) FROM USERS"));
+            // Megszakadt (itt: lezárt) kapcsolat után az újracsatlakozás a váltott adatbázisban folytatja.
+            MyData.Lezaras();
+            Assert.Equal(0, MyData.LekerdezesErtekInt("SELECT COUNT(*) FROM USERS"));
+            // A jelszó nem kerül a felhasználói beállítások fájljába.
+            string mappa = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            Assert.DoesNotContain(Directory.Exists(mappa) ? Directory.GetFiles(mappa, "user.config", SearchOption.AllDirectories) : new string[0],
+                f => File.ReadAllText(f).Contains("Password=jelszo"));
+        }
+
+        /// <summary>
+        /// Két szál egyszerre: a közös parancsot egymás után használják.
+        /// </summary>
+        [Fact]
+        public void KetSzalEgyszerre()
+        {
+            Teszt.KetSzalEgyszerre();
         }
 
         [Fact]

@@ -17,9 +17,9 @@ namespace Quameno.Tesztek
             string nl = Environment.NewLine;
             MyFile.WriteFile(fajl, "első\r\nmásodik");
             Assert.Equal("első\r\nmásodik" + nl, File.ReadAllText(fajl));
-            // Felülírja; a '\n'-nél tör, a '\r' a sor végén marad.
+            // Felülírja; a "\r\n"-nél és a '\n'-nél tör, a sor végén nem marad '\r'.
             MyFile.WriteFile(fajl, "a\r\nb\nc", true);
-            Assert.Equal("a\r" + nl + "b" + nl + "c" + nl, File.ReadAllText(fajl));
+            Assert.Equal("a" + nl + "b" + nl + "c" + nl, File.ReadAllText(fajl));
             File.Delete(fajl);
         }
 
