@@ -6,6 +6,7 @@ using System.Diagnostics;
 using Quameno.Properties;
 using System.Windows.Forms;
 using System.Threading;
+using System.Runtime.CompilerServices;
 
 namespace Quameno
 {
@@ -137,6 +138,7 @@ namespace Quameno
             {
                 // ChangeDatabase needs an open connection and throws otherwise.
                 conn.ChangeDatabase(value);
+                adatbazis = value;
             }
         }
 
@@ -174,6 +176,7 @@ namespace Quameno
         /// </summary>
         /// <param name="sql"></param>
         /// <param name="param"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static int Karbantartas(string sql, params object[] param)
         {
 
@@ -295,6 +298,7 @@ namespace Quameno
                 }
 
                 conn.Open();
+                conn.ChangeDatabase(adatbazis);
             }
 
             return true;
@@ -332,6 +336,7 @@ namespace Quameno
                 return null;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static object LekerdezesErtekObject(string sql, params object[] param)
         {
             bool tran = adapter.SelectCommand.Transaction != null;
@@ -443,6 +448,7 @@ namespace Quameno
         /// <param name="sql">Az SQL parancs, a paraméterek helyén ?-lel, ugyanilyen sorrendben paraméterben adjuk át</param>
         /// <param name="param">A paraméterek</param>
         /// <returns></returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static DataSet LekerdezesDS(string sql, params object[] param)
         {
             bool tran = adapter.SelectCommand.Transaction != null;
@@ -533,7 +539,7 @@ namespace Quameno
             Karbantartas(sql);
             // OBJECT_ID returns NULL, read as DBNull, when the table was not created, so success
             // is judged by existence rather than by the CREATE's return value.
-            return LekerdezesErtekObject("SELECT OBJECT_ID('tempdb.." + TáblaNév + "')") != DBNull.Value;
+            return (LekerdezesErtekObject("SELECT OBJECT_ID('tempdb.." + TáblaNév + "')") ?? DBNull.Value) != DBNull.Value;
         }
 
         /// <summary>

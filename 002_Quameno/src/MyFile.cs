@@ -26,11 +26,11 @@ namespace Quameno
         }
         public static void WriteFile(string path, string szoveg, bool tordeles)
         {
-            // CreateText overwrites an existing file.
-            System.IO.TextWriter tw = System.IO.File.CreateText(path);
+            // CreateText overwrites an existing file. The writer is disposed even if writing throws.
+            using System.IO.TextWriter tw = System.IO.File.CreateText(path);
             if (tordeles)
             {
-                string[] sorok = szoveg.Split('\n');
+                string[] sorok = szoveg.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
                 foreach (string sor in sorok)
                     tw.WriteLine(sor);
             }
@@ -45,7 +45,7 @@ namespace Quameno
             {
                 // Encoding.Default is the system ANSI code page, which Excel reads without a byte
                 // order mark; Beolvas uses the same default.
-                StreamWriter file = new StreamWriter(path , false, Encoding.Default);
+                using StreamWriter file = new StreamWriter(path , false, Encoding.Default);
 
                 if (fejlec)
                 {
@@ -132,14 +132,16 @@ namespace Quameno
             // A missing file gives null rather than an exception, so callers must check for null.
             if (System.IO.File.Exists(path) == false)
                 return null;
-            return Beolvas(new System.IO.StreamReader(path, encoding), fejlec, elvalasztoJel, uresSorTorol, null);
+            using (System.IO.StreamReader streamReader = new System.IO.StreamReader(path, encoding))
+                return Beolvas(streamReader, fejlec, elvalasztoJel, uresSorTorol, null);
         }
 
         public static DataTable Beolvas(string path, bool fejlec, char elvalasztoJel, Encoding encoding, bool uresSorTorol, Dictionary<string, Type> oszlopTipusok)
         {
             if (System.IO.File.Exists(path) == false)
                 return null;
-            return Beolvas(new System.IO.StreamReader(path, encoding), fejlec, elvalasztoJel, uresSorTorol, oszlopTipusok);
+            using (System.IO.StreamReader streamReader = new System.IO.StreamReader(path, encoding))
+                return Beolvas(streamReader, fejlec, elvalasztoJel, uresSorTorol, oszlopTipusok);
         }
 
         public static DataTable Beolvas(StreamReader streamReader, bool fejlec, char elvalasztoJel, bool uresSorTorol, Dictionary<string, Type> oszlopTipusok)

@@ -1047,9 +1047,10 @@ namespace Quameno {
                                     (invoiceCategory == InvoiceCategoryType.SIMPLIFIED) ? lineGrossAmountNormal : lineNetAmount, ar.itemChoiceType, ar.mentesKod, ar.szazalek, lineVatAmount, lineVatAmountHUF, lineGrossAmountNormal,
                                     lineGrossAmountHUF, lineModificationReference
                                 );
-                                if (lineXElement == null)
-                                    XmlHiba(tmpSzamlaID);
-                                else {
+                                if (lineXElement == null) {
+                                    szlaSorBreak = true;
+                                    break;
+                                } else {
                                     linesXElement.Add(lineXElement);
                                     lineNumber++;
                                     if (lineModificationReference != null)

@@ -228,6 +228,7 @@ namespace Quameno
         /// </summary>
         private HibaTipus SikertelenHiba(string hiba)
         {
+            this.hiba = hiba;
             return StatuszBejegyez(null, "Sikertelen");
         }
         /// <summary>
@@ -251,7 +252,7 @@ namespace Quameno
             timer.Interval = pingUjraIdo;
             // The timer is switched to the ping retry interval before the reachability check. The
             // check succeeds if either address answers.
-            System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
+            using System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
             System.Net.NetworkInformation.PingReply reply = pingSender.Send(Properties.Settings.Default.PingCim1);
             if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                 return true;
@@ -344,7 +345,7 @@ namespace Quameno
                             return reader.ReadToEnd();
                     }
                 }
-                catch (WebException ex)
+                catch (WebException ex) when (ex.Response != null)
                 {
                     // Error replies still carry an XML body, which is returned so the caller can
                     // parse GeneralErrorResponse. With no response at all (for example a timeout),
@@ -385,12 +386,12 @@ namespace Quameno
             // The exchange token arrives encrypted. It is decrypted with AES-ECB and PKCS7
             // padding, using the UTF-8 bytes of the decoded exchange key as the AES key. That byte
             // count must be 16, 24 or 32, or setting Key throws.
-            AesManaged encryptAlg = new AesManaged();
+            using AesManaged encryptAlg = new AesManaged();
             encryptAlg.Key = Encoding.UTF8.GetBytes(MyUtility.JelszoKiKodol("YOUR_DECODE_KEY", (teszt ? Vezerlo.QuamenoDS.CEG[0].OtSzlaCky :
                 Vezerlo.QuamenoDS.CEG[0].OnSzlaCky).Trim(' ').Replace("0x00000000", "\0"), CryptoTipus.MD5, false));
             encryptAlg.Mode = CipherMode.ECB;
             encryptAlg.Padding = PaddingMode.PKCS7;
-            ICryptoTransform decryptor = encryptAlg.CreateDecryptor();
+            using ICryptoTransform decryptor = encryptAlg.CreateDecryptor();
             byte[] decodedEchangeToken = decryptor.TransformFinalBlock(encodedEchangeToken, 0, encodedEchangeToken.Length);
 
             int? onlineSzID = null;
@@ -627,6 +628,9 @@ namespace Quameno
                                             szamlaKeresek[szamlaIdIndex] = new SzamlaKer(szamlaID2.Value, null, szamlaKeresek[szamlaIdIndex].index, true);
                                     }
                                 }
+                                // Any other rejection is final, so the query for it is done.
+                                if (!isInvoiceNumberNotUnique && onlineSzamlaXMLList.Count == 0)
+                                    szamlaKeresek.Remove(szamlaKeresek[szamlaIdIndex]);
                                 sikeresStatusz = "Hibás";
                                 break;
                             case InvoiceStatusType.DONE:

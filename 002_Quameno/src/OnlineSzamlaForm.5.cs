@@ -485,6 +485,12 @@ namespace Quameno
 
             if (dbf != null)
             {
+                // A failed request or a reply that is not XML can't go into the list file: logged.
+                if (!MyUtility.ValidXmlString(ref returnString))
+                {
+                    LogHiba(HibaTipus.Kilep, returnString);
+                    return null;
+                }
                 XDocument doc = XDocument.Parse(returnString);
 
                 if (oldalszam == 1)
@@ -495,7 +501,7 @@ namespace Quameno
                     // Later pages are merged into the page 1 file: their invoiceDigest elements
                     // are added under the saved document's invoiceDigestResult. The file thus
                     // holds one result element with the digests of all pages.
-                    szamlalistaDoc.Root.Element(xNamespaceApi + "invoiceDigestResult").Add(doc.Root.Element(xNamespaceApi + "invoiceDigestResult").Elements(xNamespaceApi + "invoiceDigest"));
+                    szamlalistaDoc.Root.Element(xNamespaceApi + "invoiceDigestResult").Add(doc.Root.Element(xNamespaceApi + "invoiceDigestResult")?.Elements(xNamespaceApi + "invoiceDigest"));
                     szamlalistaDoc.Save(szlaListaFile);
                 }
             }

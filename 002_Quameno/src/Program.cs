@@ -1,7 +1,9 @@
 using Quameno.MyTools;
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace Quameno
@@ -109,7 +111,7 @@ namespace Quameno
                             {
                                 if (File.Exists(Application.StartupPath + @"\" + updateProgramNev + ".exe"))
                                 {
-                                    System.Diagnostics.Process.Start(Application.StartupPath + @"\" + updateProgramNev + ".exe", String.Join(" ", args));
+                                    System.Diagnostics.Process.Start(Application.StartupPath + @"\" + updateProgramNev + ".exe", String.Join(" ", args.Select(x => "\"" + Regex.Replace(x, @"(\\*)(?=""|$)", "$1$1").Replace("\"", "\\\"") + "\"")));
                                     return;
                                 }
                             }

@@ -40,8 +40,8 @@ namespace Quameno.Tesztek
 
         /// <summary>
         /// Újabb program az adatbázisban: a frissítő (tortator) kicsomagolva az exe mellé, és az kapja a
-        /// vezérlést ugyanazokkal a paraméterekkel, a művelet nem fut; -fromDownload:1 mellett nincs
-        /// ellenőrzés, a művelet fut.
+        /// vezérlést ugyanazokkal a paraméterekkel (a szóközös is egyben), a művelet nem fut;
+        /// -fromDownload:1 mellett nincs ellenőrzés, a művelet fut.
         /// </summary>
         [Fact]
         public void FrissitesAFrissitonekAdja()
@@ -51,16 +51,17 @@ namespace Quameno.Tesztek
             MyData.Karbantartas("INSERT INTO PROGRAMS (PrgID, PrgName, Prgtitle, PrgVersion, PrgZip) VALUES (?, ?, ?, ?, ?)", 2, "tortator", "Frissítő", "2.0.0.0", FrissitoZip());
             MyData.Karbantartas("UPDATE PROGRAMS SET PrgVersion = ?, PrgZip = ? WHERE PrgName = ?", "1.5.0.0", new byte[] { 1 }, "OnlineSzamla");
             string konyvtar = NavTeszt.ExeMasolat("Frissites");
-            string args = "-operation:tokenExchangeTest" + Alap;
+            string args = "-operation:tokenExchangeTest -invoiceNumber:\"A 1\"" + Alap;
+            string vart = string.Join("\n", "-operation:tokenExchangeTest", "-invoiceNumber:A 1", "-test:1", "-server:localhost", "-database:" + Db);
 
             NavTeszt.Futtat(konyvtar, args);
             string atadas = Path.Combine(konyvtar, "tortator.exe.txt"), atadott = null;
-            for (int i = 0; i < 100 && atadott != args; i++)
+            for (int i = 0; i < 100 && atadott != vart; i++)
             {
                 Thread.Sleep(100);
                 if (File.Exists(atadas)) atadott = File.ReadAllText(atadas);
             }
-            Assert.Equal(args, atadott);
+            Assert.Equal(vart, atadott);
             Assert.Equal(0, MyData.LekerdezesErtekInt("SELECT COUNT(*) FROM ONLINESZ"));
 
             NavTeszt.Futtat(konyvtar, args + " -fromDownload:1");
@@ -68,7 +69,7 @@ namespace Quameno.Tesztek
         }
 
         /// <summary>
-        /// A frissítő program tömörítve: paramétereit a saját neve + ".txt" fájlba írja (Mono a
+        /// A frissítő program tömörítve: paramétereit soronként a saját neve + ".txt" fájlba írja (Mono a
         /// Process.Start "\" elválasztós útját adja át neki).
         /// </summary>
         static byte[] FrissitoZip()
@@ -76,7 +77,7 @@ namespace Quameno.Tesztek
             string exe = Path.Combine(Path.GetTempPath(), "tortator.exe");
             CompilerResults eredmeny = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe },
                 "[assembly: System.Reflection.AssemblyFileVersion(\"2.0.0.0\")] class P { static void Main(string[] a) { " +
-                "System.IO.File.WriteAllText(System.Environment.GetCommandLineArgs()[0].Replace('\\\\', '/') + \".txt\", string.Join(\" \", a)); } }");
+                "System.IO.File.WriteAllText(System.Environment.GetCommandLineArgs()[0].Replace('\\\\', '/') + \".txt\", string.Join(\"\\n\", a)); } }");
             Assert.False(eredmeny.Errors.HasErrors, string.Join("\n", eredmeny.Errors.Cast<CompilerError>()));
             using (ZipFile zip = new ZipFile())
             using (MemoryStream ms = new MemoryStream())
