@@ -64,6 +64,7 @@ namespace Quameno {
         if (torzsKereses.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
             WriteNextUser(Convert.ToInt32(torzsKereses.SelectedRow.Cells["userID2"].Value));
         }
+        torzsKereses.Dispose();
     }
 
     private void WriteNextUser(int UserIDx) { 
@@ -81,7 +82,8 @@ namespace Quameno {
             if (userDT.Rows[0]["foto"].ToString().Trim() != "")
                 MyUtility.StrToFile(kepFile, userDT.Rows[0]["foto"].ToString().Replace("0x00000000", "\0"));
             if (File.Exists(kepFile)) {
-                nextUserPicturebox.Image = Image.FromFile(kepFile);
+                // Read through memory, so the image does not keep the file open for the next rewrite.
+                nextUserPicturebox.Image = Image.FromStream(new MemoryStream(File.ReadAllBytes(kepFile)));
                 kerekFoto(nextUserPicturebox);
             }
             else {

@@ -64,7 +64,8 @@ namespace Quameno
 
             // The FirstDay rule with Monday counts the week holding January 1 as week 1, matching
             // the lookup in hetNumericUpDown_Leave.
-            hetNumericUpDown.Value = geCal.GetWeekOfYear(dayView.StartDate, CalendarWeekRule.FirstDay, DayOfWeek.Monday);
+            // The week's Sunday gives that number even when its Monday is still in December.
+            hetNumericUpDown.Value = geCal.GetWeekOfYear(dayView.StartDate.AddDays(6), CalendarWeekRule.FirstDay, DayOfWeek.Monday);
 
         }
 
@@ -80,7 +81,8 @@ namespace Quameno
 
         private void hetNumericUpDown_Leave(object sender, EventArgs e)
         {
-            DateTime d = dayView.StartDate;
+            // The typed week is in the year of the shown week's Sunday, the year its number belongs to.
+            DateTime d = dayView.StartDate.AddDays(6);
             d = new DateTime(d.Year, 1, 1);
 
             DateTime d2 = d.AddDays(7 * (Convert.ToInt32(hetNumericUpDown.Value) - 1));

@@ -310,7 +310,7 @@ namespace Quameno.Tesztek
             Assert.Equal(hetfo.AddDays(-7), nap.StartDate);
 
             HetBeir(naptar, 10);
-            DateTime vart = new DateTime(hetfo.AddDays(-7).Year, 1, 1).AddDays(63);
+            DateTime vart = new DateTime(hetfo.AddDays(-1).Year, 1, 1).AddDays(63);
             while (vart.DayOfWeek != DayOfWeek.Monday) vart = vart.AddDays(-1);
             Assert.Equal(vart, nap.StartDate);
             Assert.Equal(10, Elem<NumericUpDown>(naptar, "hetNumericUpDown").Value);
@@ -336,12 +336,12 @@ namespace Quameno.Tesztek
         }
 
         /// <summary>
-        /// Hetek az év határán (a hét, amelyben január 1. van, az 1. hét; a beírt hét a látott hétfő
-        /// évében értendő, hétfőre igazítva).
+        /// Hetek az év határán (a hét, amelyben január 1. van, az 1. hét akkor is, ha hétfője még
+        /// decemberi; a beírt hét a látott hét vasárnapjának évében értendő, hétfőre igazítva).
         /// </summary>
         [Theory]
-        [InlineData("2024-12-23", "kov 2024-12-30 53|kov 2025-01-06 2|1 2024-12-30 53|elozo 2024-12-23 52|1 2024-01-01 1")]
-        [InlineData("2012-12-24", "kov 2012-12-31 54|kov 2013-01-07 2|elozo 2012-12-31 54|1 2011-12-26 53")]
+        [InlineData("2024-12-23", "kov 2024-12-30 1|3 2025-01-13 3|elozo 2025-01-06 2|1 2024-12-30 1|elozo 2024-12-23 52|1 2024-01-01 1")]
+        [InlineData("2012-12-24", "kov 2012-12-31 1|kov 2013-01-07 2|elozo 2012-12-31 1|2 2013-01-07 2|elozo 2012-12-31 1|elozo 2012-12-24 53|1 2011-12-26 1")]
         public void NaptarEvHataran(string kezdet, string lepesek)
         {
             WNaptarForm naptar = new WNaptarForm();
