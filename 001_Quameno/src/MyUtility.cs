@@ -45,51 +45,51 @@ namespace Quameno
         /// Paraméterek ellenőrzése. A paraméterek "-nev:ertek" alakúak, a név kis- és nagybetűre
         /// érzéketlen. Hibás vagy hiányzó kötelező paraméternél false, az ok a hiba-ban és a logban.
         /// </summary>
-        /// <param name="firstParameter">-operation: művelet neve</param>
-        /// <param name="cancel">-test: 1 = teszt szolgáltatás, 0 = éles (kötelező)</param>
-        /// <param name="dbFile">-server: adatbázis szerver</param>
-        /// <param name="dbUser">-database: adatbázis neve</param>
-        /// <param name="nezetId">-invoiceID: SzamlaID</param>
+        /// <param name="operation">-operation: művelet neve</param>
+        /// <param name="teszt">-test: 1 = teszt szolgáltatás, 0 = éles (kötelező)</param>
+        /// <param name="server">-server: adatbázis szerver</param>
+        /// <param name="adatbazis">-database: adatbázis neve</param>
+        /// <param name="szamlaId">-invoiceID: SzamlaID</param>
         /// <param name="userId">-user: UserID</param>
         /// <param name="stationId">-station: StationID</param>
-        /// <param name="szurokId">-taxNumber: lekérdezendő adószám (8 számjegy)</param>
+        /// <param name="adoszam">-taxNumber: lekérdezendő adószám (8 számjegy)</param>
         /// <param name="tombId">-invoiceBook: TombID</param>
         /// <param name="datumTol">-dateFrom: kezdő dátum</param>
         /// <param name="datumIg">-dateTo: záró dátum</param>
-        /// <param name="company">-transactionID: tranzakció azonosító</param>
+        /// <param name="transactionId">-transactionID: tranzakció azonosító</param>
         /// <param name="reservedParameter">-wait: fenntartott (másodperc)</param>
         /// <param name="vfpPath">-vfp: FoxPro adatkönyvtár</param>
-        /// <param name="invoiceParameter">-invoiceNumber: számlaszám</param>
+        /// <param name="szamlaszam">-invoiceNumber: számlaszám</param>
         /// <param name="invoiceDirection">-invoiceDirection: 1 = kimenő, 0 = bejövő</param>
-        public static bool ParameterEllenoriz(string[] args, ref string firstParameter, ref string cancel, ref string dbFile, ref string dbUser, ref string nezetId,
-            ref string userId, ref string stationId, ref string szurokId, ref string tombId, ref string datumTol, ref string datumIg, ref string company,
-            ref string reservedParameter, ref string vfpPath, ref string invoiceParameter, ref string invoiceDirection, ref MuveletTipus muvelet, ref string hiba)
+        public static bool ParameterEllenoriz(string[] args, ref string operation, ref string teszt, ref string server, ref string adatbazis, ref string szamlaId,
+            ref string userId, ref string stationId, ref string adoszam, ref string tombId, ref string datumTol, ref string datumIg, ref string transactionId,
+            ref string reservedParameter, ref string vfpPath, ref string szamlaszam, ref string invoiceDirection, ref MuveletTipus muvelet, ref string hiba)
         {
-            if (!ParameterKeres(args, "operation", true, ref firstParameter, ref hiba)
-                || !ParameterKeres(args, "test", true, ref cancel, ref hiba)
+            if (!ParameterKeres(args, "operation", true, ref operation, ref hiba)
+                || !ParameterKeres(args, "test", true, ref teszt, ref hiba)
                 || !ParameterKeres(args, "vfp", false, ref vfpPath, ref hiba)
-                || !ParameterKeres(args, "server", vfpPath == null, ref dbFile, ref hiba)
-                || !ParameterKeres(args, "database", vfpPath == null, ref dbUser, ref hiba)
-                || !ParameterKeres(args, "invoiceID", false, ref nezetId, ref hiba)
+                || !ParameterKeres(args, "server", vfpPath == null, ref server, ref hiba)
+                || !ParameterKeres(args, "database", vfpPath == null, ref adatbazis, ref hiba)
+                || !ParameterKeres(args, "invoiceID", false, ref szamlaId, ref hiba)
                 || !ParameterKeres(args, "user", false, ref userId, ref hiba)
                 || !ParameterKeres(args, "station", false, ref stationId, ref hiba)
-                || !ParameterKeres(args, "taxNumber", false, ref szurokId, ref hiba)
+                || !ParameterKeres(args, "taxNumber", false, ref adoszam, ref hiba)
                 || !ParameterKeres(args, "invoiceBook", false, ref tombId, ref hiba)
                 || !ParameterKeres(args, "dateFrom", false, ref datumTol, ref hiba)
                 || !ParameterKeres(args, "dateTo", false, ref datumIg, ref hiba)
-                || !ParameterKeres(args, "transactionID", false, ref company, ref hiba)
+                || !ParameterKeres(args, "transactionID", false, ref transactionId, ref hiba)
                 || !ParameterKeres(args, "wait", false, ref reservedParameter, ref hiba)
-                || !ParameterKeres(args, "invoiceNumber", false, ref invoiceParameter, ref hiba)
+                || !ParameterKeres(args, "invoiceNumber", false, ref szamlaszam, ref hiba)
                 || !ParameterKeres(args, "invoiceDirection", false, ref invoiceDirection, ref hiba))
                 return ParameterHiba(hiba);
 
-            string muveletNev = firstParameter;
+            string muveletNev = operation;
             if (!Enum.GetNames(typeof(MuveletTipus)).Any(x => x.Equals(muveletNev, StringComparison.OrdinalIgnoreCase)))
-                return ParameterHiba(hiba = "Ismeretlen művelet: " + firstParameter);
-            muvelet = (MuveletTipus)Enum.Parse(typeof(MuveletTipus), firstParameter, true);
+                return ParameterHiba(hiba = "Ismeretlen művelet: " + operation);
+            muvelet = (MuveletTipus)Enum.Parse(typeof(MuveletTipus), operation, true);
 
-            if (!TipusEllenorzo.BoolTipus(cancel, "A test", ref hiba)
-                || nezetId != null && !TipusEllenorzo.Int32Tipus(nezetId, false, "Az invoiceID", ref hiba)
+            if (!TipusEllenorzo.BoolTipus(teszt, "A test", ref hiba)
+                || szamlaId != null && !TipusEllenorzo.Int32Tipus(szamlaId, false, "Az invoiceID", ref hiba)
                 || userId != null && !TipusEllenorzo.Int32Tipus(userId, false, "A user", ref hiba)
                 || stationId != null && !TipusEllenorzo.Int32Tipus(stationId, false, "A station", ref hiba)
                 || tombId != null && !TipusEllenorzo.Int32Tipus(tombId, false, "Az invoiceBook", ref hiba)
@@ -100,23 +100,23 @@ namespace Quameno
                 return ParameterHiba(hiba);
 
             // Az adószám a törzsszám 8 számjegye.
-            if (szurokId != null && (szurokId.Length != 8 || !szurokId.All(char.IsDigit)))
-                return ParameterHiba(hiba = "A taxNumber nem 8 számjegyű adószám: " + szurokId);
+            if (adoszam != null && (adoszam.Length != 8 || !adoszam.All(char.IsDigit)))
+                return ParameterHiba(hiba = "A taxNumber nem 8 számjegyű adószám: " + adoszam);
 
             // A műveletekhez szükséges paraméterek
             switch (muvelet)
             {
                 case MuveletTipus.ManageInvoice:
-                    if (nezetId == null && tombId == null) return ParameterHiba(hiba = "Hiányzó paraméter: invoiceID vagy invoiceBook");
+                    if (szamlaId == null && tombId == null) return ParameterHiba(hiba = "Hiányzó paraméter: invoiceID vagy invoiceBook");
                     break;
                 case MuveletTipus.QueryInvoiceStatus:
-                    if (nezetId == null && (tombId == null || company == null)) return ParameterHiba(hiba = "Hiányzó paraméter: invoiceID vagy invoiceBook és transactionID");
+                    if (szamlaId == null && (tombId == null || transactionId == null)) return ParameterHiba(hiba = "Hiányzó paraméter: invoiceID vagy invoiceBook és transactionID");
                     break;
                 case MuveletTipus.QueryInvoiceData:
-                    if (nezetId == null && (invoiceParameter == null || invoiceDirection == null)) return ParameterHiba(hiba = "Hiányzó paraméter: invoiceID vagy invoiceNumber és invoiceDirection");
+                    if (szamlaId == null && (szamlaszam == null || invoiceDirection == null)) return ParameterHiba(hiba = "Hiányzó paraméter: invoiceID vagy invoiceNumber és invoiceDirection");
                     break;
                 case MuveletTipus.QueryTaxpayer:
-                    if (szurokId == null) return ParameterHiba(hiba = "Hiányzó paraméter: taxNumber");
+                    if (adoszam == null) return ParameterHiba(hiba = "Hiányzó paraméter: taxNumber");
                     break;
                 case MuveletTipus.QueryInvoiceDigest:
                     if (datumTol == null || datumIg == null || invoiceDirection == null) return ParameterHiba(hiba = "Hiányzó paraméter: dateFrom, dateTo és invoiceDirection");
@@ -225,7 +225,7 @@ namespace Quameno
         /// mező: házszám-tól|házszám-ig|épület|emelet|lépcsőház|ajtó|helyrajzi szám, pl.
         /// "12|14|A|2||5|". Az üres mező null. Más mezőszám vagy nem szám házszám: false.
         /// </summary>
-        public static bool CimKiKodolas(string cimveg, ref decimal? iperel, ref decimal? iperrol, ref string epulet, ref string emelet, ref string lph, ref string ajto, ref string hrsz)
+        public static bool CimKiKodolas(string cimveg, ref decimal? hazszamTol, ref decimal? hazszamIg, ref string epulet, ref string emelet, ref string lph, ref string ajto, ref string hrsz)
         {
             string[] mezok = cimveg.Trim().Split('|');
             decimal tol, ig;
@@ -234,8 +234,8 @@ namespace Quameno
                 || mezok[1].Trim() != "" && !decimal.TryParse(mezok[1].Trim(), out ig))
                 return false;
             mezok = mezok.Select(x => x.Trim()).ToArray();
-            iperel = mezok[0] == "" ? (decimal?)null : decimal.Parse(mezok[0]);
-            iperrol = mezok[1] == "" ? (decimal?)null : decimal.Parse(mezok[1]);
+            hazszamTol = mezok[0] == "" ? (decimal?)null : decimal.Parse(mezok[0]);
+            hazszamIg = mezok[1] == "" ? (decimal?)null : decimal.Parse(mezok[1]);
             epulet = mezok[2] == "" ? null : mezok[2];
             emelet = mezok[3] == "" ? null : mezok[3];
             lph = mezok[4] == "" ? null : mezok[4];

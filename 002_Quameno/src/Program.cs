@@ -26,27 +26,27 @@ namespace Quameno
             MyFile.ParameterString = String.Join(" ", args);
 
             #region paraméterek
-            String firstParameter = null;
-            String dbFile = null;
-            String dbUser = null;
-            String nezetId = null;
+            String operation = null;
+            String server = null;
+            String adatbazis = null;
+            String szamlaId = null;
             String userId = null;
             String stationId = null;
-            String szurokId = null;
+            String adoszam = null;
             String tombId = null;
             String datumTol = null;
             String datumIg = null;
-            String company = null;
+            String transactionId = null;
             String reservedParameter = null;
             String vfpPath = null;
-            String cancel = null;
-            String invoiceParameter = null;
+            String teszt = null;
+            String szamlaszam = null;
             String invoiceDirection = null;
 
             MyUtility.MuveletTipus muvelet = MyUtility.MuveletTipus.ManageInvoice;
 
-            if (!MyUtility.ParameterEllenoriz(args, ref firstParameter, ref cancel, ref dbFile, ref dbUser, ref nezetId, ref userId, ref stationId,
-                ref szurokId, ref tombId, ref datumTol, ref datumIg, ref company, ref reservedParameter, ref vfpPath, ref invoiceParameter, ref invoiceDirection, ref muvelet, ref hibaUzenet)) return;
+            if (!MyUtility.ParameterEllenoriz(args, ref operation, ref teszt, ref server, ref adatbazis, ref szamlaId, ref userId, ref stationId,
+                ref adoszam, ref tombId, ref datumTol, ref datumIg, ref transactionId, ref reservedParameter, ref vfpPath, ref szamlaszam, ref invoiceDirection, ref muvelet, ref hibaUzenet)) return;
 
             if (userId != null) Vezerlo.UserID = Convert.ToInt32(userId);
             if (stationId != null) Vezerlo.StationID = Convert.ToInt32(stationId);
@@ -78,13 +78,13 @@ namespace Quameno
                         Log(hibaUzenet);
                         return;
                     }
-                    // A FoxPro data folder always forces the cancel flag off and never runs the
+                    // A FoxPro data folder always forces the test flag off and never runs the
                     // update check.
-                    cancel = "0";
+                    teszt = "0";
                 }
                 else
                 {
-                    if (!MyData.Kapcsolodas(dbFile, dbUser, null, ref hibaUzenet))
+                    if (!MyData.Kapcsolodas(server, adatbazis, null, ref hibaUzenet))
                     {
                         Log(hibaUzenet);
                         return;
@@ -132,14 +132,14 @@ namespace Quameno
             }
             #endregion
 
-            // The cancel flag is true only for the exact text "1" after trimming. On the FoxPro
+            // The test flag is true only for the exact text "1" after trimming. On the FoxPro
             // path it is always "0". On the database path it relies on the parser having set a
-            // value, otherwise ToString throws. An invoice direction of "1" means outgoing, and
+            // value, otherwise Trim throws. An invoice direction of "1" means outgoing, and
             // any other value or a missing one means incoming.
-            Application.Run(new OnlineSzamlaForm(muvelet, cancel.ToString().Trim() == "1", dbFile, dbUser,
-                (nezetId == null ? (int?)null : Convert.ToInt32(nezetId)), szurokId, tombId == null ? (int?)null : Convert.ToInt32(tombId),
+            Application.Run(new OnlineSzamlaForm(muvelet, teszt.Trim() == "1", server, adatbazis,
+                (szamlaId == null ? (int?)null : Convert.ToInt32(szamlaId)), adoszam, tombId == null ? (int?)null : Convert.ToInt32(tombId),
                 datumTol == null ? (DateTime?)null : Convert.ToDateTime(datumTol), datumIg == null ? (DateTime?)null : Convert.ToDateTime(datumIg),
-                company, vfpPath, invoiceParameter, invoiceDirection != null && invoiceDirection.ToString().Trim() == "1" ? InvoiceDirectionType.OUTBOUND : InvoiceDirectionType.INBOUND));
+                transactionId, vfpPath, szamlaszam, invoiceDirection != null && invoiceDirection.Trim() == "1" ? InvoiceDirectionType.OUTBOUND : InvoiceDirectionType.INBOUND));
         }
 
         #region Subroutines
