@@ -512,9 +512,9 @@ namespace Quameno
         {
             // Returns false both when the name is absent from SysObjects and when the query itself
             // failed.
-            string wert = Quameno.MyData.LekerdezesErtek("SELECT id FROM SysObjects WHERE Name = ?", tableName);
+            string ertek = Quameno.MyData.LekerdezesErtek("SELECT id FROM SysObjects WHERE Name = ?", tableName);
 
-            if (!string.IsNullOrEmpty(wert))
+            if (!string.IsNullOrEmpty(ertek))
                 return true;
             else
                 return false;

@@ -17,8 +17,6 @@ namespace Quameno {
         /// a database failure.
         /// </summary>
         private HibaTipus OnlineSzamlaXMLGeneral() {
-            var ei = 1;
-
             hiba = null;
 
             // The invoice list and the lookup tables are only (re)loaded for a new fetch or a
@@ -310,7 +308,7 @@ namespace Quameno {
                             WHERE Szszam = ? OR (SZAMLAK.SzlaHiv = ? AND SZAMLAK.SzamlaID < ?)
                         ", szlaHivSzszamok[j], szlaHivSzszamok[j], tmpSzamlaID);
 
-                        var szlaHivInvoiceIndex = tmpInt == null ? (int?)null : tmpInt.Value;
+                        var szlaHivInvoiceIndex = tmpInt;
                         if (szlaHivInvoiceIndex == null) {
                             XmlHiba(tmpSzamlaID, "Sikertelen módosító számla index lekérdezés");
                             szlaHivBreak = true;
@@ -359,8 +357,8 @@ namespace Quameno {
                 szlatombHDT.RekordID = Convert.ToInt32(szamlaRow["TombID"]);
                 var tmpObj = szlatombHDT.Ertek("MegbizoID", szamlaRow["MegbizoID"]);
                 object szallitoNev = null, szallitoIrsz = null, szallitoTelepules = null, szallitoTK = null;
-                string hazszam = null, epulet = null, lepcsohaz = null, szint = null, ajto = null, kistelepules = null;
-                object szallitoJovedeki = null, szallitoOrszagKod = "HU", szallitoKozteruletTipus = null, szallitoEmelet = null;
+                string hazszam = null, epulet = null, lepcsohaz = null, szint = null, ajto = null, hrsz = null;
+                object szallitoJovedeki = null, szallitoOrszagKod = "HU", szallitoKozteruletTipus = null, szallitoCim = null;
                 string taxNumber = null;
                 var szallitoPenzforgalm = false;
                 var szallitoKisadozom = false;
@@ -389,36 +387,36 @@ namespace Quameno {
                                 WHERE SZALLITO.SzallitoID = ?", tmpObj);
                     }
 
-                    object tmpOBj = szallitoHDT.Ertek("PenzForgal", szallitoRow["PenzForgal"]);
-                    szallitoPenzforgalm = tmpOBj != DBNull.Value && tmpOBj != null && Convert.ToBoolean(tmpOBj);
-                    tmpOBj = szallitoHDT.Ertek("Kisadozo", szallitoRow["Kisadozo"]);
-                    szallitoKisadozom = tmpOBj != DBNull.Value && tmpOBj != null && Convert.ToBoolean(tmpOBj);
+                    object szallitoErtek = szallitoHDT.Ertek("PenzForgal", szallitoRow["PenzForgal"]);
+                    szallitoPenzforgalm = szallitoErtek != DBNull.Value && szallitoErtek != null && Convert.ToBoolean(szallitoErtek);
+                    szallitoErtek = szallitoHDT.Ertek("Kisadozo", szallitoRow["Kisadozo"]);
+                    szallitoKisadozom = szallitoErtek != DBNull.Value && szallitoErtek != null && Convert.ToBoolean(szallitoErtek);
 
-                    tmpOBj = szallitoHDT.ErtekTrim("Adoszama", szallitoRow["Adoszama"]);
-                    if (tmpOBj != DBNull.Value && tmpOBj != null) tmpOBj = tmpOBj.ToString().Replace("-", "").Trim();
+                    szallitoErtek = szallitoHDT.ErtekTrim("Adoszama", szallitoRow["Adoszama"]);
+                    if (szallitoErtek != DBNull.Value && szallitoErtek != null) szallitoErtek = szallitoErtek.ToString().Replace("-", "").Trim();
                     // The supplier's tax number and online invoice credentials are written into
                     // the shared CEG row. Later steps that read CEG[0] therefore act for this
                     // supplier. The group tax number and the alternative credentials are cleared
                     // so that none of the own company's values remain.
-                    Vezerlo.QuamenoDS.CEG[0].Adoszam = tmpOBj.ToString();
+                    Vezerlo.QuamenoDS.CEG[0].Adoszam = szallitoErtek.ToString();
                     Vezerlo.QuamenoDS.CEG[0].SetKozAdoszamNull();
 
                     object szallitoCsAzon = szallitoHDT.ErtekTrim("CsAzon", szallitoRow["CsAzon"]);
                     if (szallitoCsAzon != DBNull.Value && szallitoCsAzon != null) szallitoCsAzon = szallitoCsAzon.ToString().Replace("-", "").Trim();
 
-                    szallitoNev = (string)szallitoHDT.ErtekTrim("Szneve", szallitoRow["Szneve"]);
+                    szallitoNev = szallitoHDT.ErtekTrim("Szneve", szallitoRow["Szneve"]);
                     object tmpObj2 = szallitoHDT.ErtekTrim("SzneveFoly", szallitoRow["SzneveFoly"]);
                     if (tmpObj2 != DBNull.Value && tmpObj2 != null && tmpObj2.ToString().Trim() != "")
                         szallitoNev = szallitoNev + " " + tmpObj2.ToString().Trim();
 
                     // A failed address history lookup skips this invoice.
-                    if (!CimHistory(false, szallitoHDT, ref szallitoRow, ref hazszam, ref epulet, ref szint, ref lepcsohaz, ref ajto, ref kistelepules, ref hiba)) { XmlHiba(tmpSzamlaID); continue; }
+                    if (!CimHistory(false, szallitoHDT, ref szallitoRow, ref hazszam, ref epulet, ref szint, ref lepcsohaz, ref ajto, ref hrsz, ref hiba)) { XmlHiba(tmpSzamlaID); continue; }
 
                     szallitoIrsz = szallitoRow["VarosIrsz"];
                     szallitoTelepules = szallitoRow["VarosNev"];
                     szallitoTK = szallitoRow["CsakNev"];
                     szallitoKozteruletTipus = szallitoRow["KoztertpNv"];
-                    szallitoEmelet = szallitoHDT.Ertek("Cim", szallitoRow["Cim"]);
+                    szallitoCim = szallitoHDT.Ertek("Cim", szallitoRow["Cim"]);
 
                     Vezerlo.QuamenoDS.CEG[0].OnSzlaTnev = szallitoRow["OnSzlaTnev"].ToString();
                     Vezerlo.QuamenoDS.CEG[0].OnSzlaPass = szallitoRow["OnSzlaPass"].ToString();
@@ -429,23 +427,23 @@ namespace Quameno {
                     Vezerlo.QuamenoDS.CEG[0].SetOtSzlaKeyNull();
                     Vezerlo.QuamenoDS.CEG[0].SetOtSzlaCkyNull();
                 } else {
-                    object sataObj = null;
+                    object cegErtek = null;
                     // For block VAT type 'E', a community VAT number that is filled in must pass
                     // the format check, or the invoice is skipped.
                     if (Convert.ToChar(szamlaRow["TombAfa"]) == 'E') {
-                        sataObj = cegHDT.ErtekTrim("Kozadoszam", Vezerlo.QuamenoDS.CEG[0].IsKozAdoszamNull() ? null : Vezerlo.QuamenoDS.CEG[0].KozAdoszam);
-                        if (sataObj != DBNull.Value && sataObj != null && sataObj.ToString().Trim() != "") {
-                            taxNumber = sataObj.ToString().Replace("-", "").Trim();
+                        cegErtek = cegHDT.ErtekTrim("Kozadoszam", Vezerlo.QuamenoDS.CEG[0].IsKozAdoszamNull() ? null : Vezerlo.QuamenoDS.CEG[0].KozAdoszam);
+                        if (cegErtek != DBNull.Value && cegErtek != null && cegErtek.ToString().Trim() != "") {
+                            taxNumber = cegErtek.ToString().Replace("-", "").Trim();
                             if (!IsCommunityVatNumberType(taxNumber)) {
                                 XmlHiba(tmpSzamlaID);
                                 continue;
                             }
                         }
                     }
-                    sataObj = cegHDT.Ertek("Penzforgal", Vezerlo.QuamenoDS.CEG[0].Penzforgal);
-                    szallitoPenzforgalm = sataObj != DBNull.Value && sataObj != null && Convert.ToBoolean(sataObj);
-                    sataObj = cegHDT.Ertek("Kisadozo", Vezerlo.QuamenoDS.CEG[0].Kisadozo);
-                    szallitoKisadozom = sataObj != DBNull.Value && sataObj != null && Convert.ToBoolean(sataObj);
+                    cegErtek = cegHDT.Ertek("Penzforgal", Vezerlo.QuamenoDS.CEG[0].Penzforgal);
+                    szallitoPenzforgalm = cegErtek != DBNull.Value && cegErtek != null && Convert.ToBoolean(cegErtek);
+                    cegErtek = cegHDT.Ertek("Kisadozo", Vezerlo.QuamenoDS.CEG[0].Kisadozo);
+                    szallitoKisadozom = cegErtek != DBNull.Value && cegErtek != null && Convert.ToBoolean(cegErtek);
 
                     // If the history holds a different street type ID from the current one, its
                     // name is looked up from KOZTERTP before the history value of the name is
@@ -466,24 +464,24 @@ namespace Quameno {
                     szallitoTelepules = cegHDT.Ertek("Varos", Vezerlo.QuamenoDS.CEG[0].Varos);
                     szallitoTK = cegHDT.Ertek("KozterNev", Vezerlo.QuamenoDS.CEG[0].KozterNev);
 
-                    sataObj = cegHDT.Ertek("Hazszam", Vezerlo.QuamenoDS.CEG[0].Hazszam);
-                    if (sataObj != DBNull.Value && sataObj != null) hazszam = sataObj.ToString();
+                    cegErtek = cegHDT.Ertek("Hazszam", Vezerlo.QuamenoDS.CEG[0].Hazszam);
+                    if (cegErtek != DBNull.Value && cegErtek != null) hazszam = cegErtek.ToString();
 
-                    sataObj = cegHDT.Ertek("Epulet", Vezerlo.QuamenoDS.CEG[0].IsEpuletNull() ? null : Vezerlo.QuamenoDS.CEG[0].Epulet);
-                    if (sataObj != DBNull.Value && sataObj != null) epulet = sataObj.ToString();
+                    cegErtek = cegHDT.Ertek("Epulet", Vezerlo.QuamenoDS.CEG[0].IsEpuletNull() ? null : Vezerlo.QuamenoDS.CEG[0].Epulet);
+                    if (cegErtek != DBNull.Value && cegErtek != null) epulet = cegErtek.ToString();
 
-                    sataObj = cegHDT.Ertek("Lepcsohaz", Vezerlo.QuamenoDS.CEG[0].IsLepcsohazNull() ? null : Vezerlo.QuamenoDS.CEG[0].Lepcsohaz);
-                    if (sataObj != DBNull.Value && sataObj != null) lepcsohaz = sataObj.ToString();
+                    cegErtek = cegHDT.Ertek("Lepcsohaz", Vezerlo.QuamenoDS.CEG[0].IsLepcsohazNull() ? null : Vezerlo.QuamenoDS.CEG[0].Lepcsohaz);
+                    if (cegErtek != DBNull.Value && cegErtek != null) lepcsohaz = cegErtek.ToString();
 
-                    sataObj = cegHDT.Ertek("Szint", Vezerlo.QuamenoDS.CEG[0].IsSzintNull() ? null : Vezerlo.QuamenoDS.CEG[0].Szint);
-                    if (sataObj != DBNull.Value && sataObj != null) szint = sataObj.ToString();
+                    cegErtek = cegHDT.Ertek("Szint", Vezerlo.QuamenoDS.CEG[0].IsSzintNull() ? null : Vezerlo.QuamenoDS.CEG[0].Szint);
+                    if (cegErtek != DBNull.Value && cegErtek != null) szint = cegErtek.ToString();
 
-                    sataObj = cegHDT.Ertek("Ajto", Vezerlo.QuamenoDS.CEG[0].IsAjtoNull() ? null : Vezerlo.QuamenoDS.CEG[0].Ajto);
-                    if (sataObj != DBNull.Value && sataObj != null) ajto = sataObj.ToString();
+                    cegErtek = cegHDT.Ertek("Ajto", Vezerlo.QuamenoDS.CEG[0].IsAjtoNull() ? null : Vezerlo.QuamenoDS.CEG[0].Ajto);
+                    if (cegErtek != DBNull.Value && cegErtek != null) ajto = cegErtek.ToString();
 
-                    kistelepules = null;
+                    hrsz = null;
 
-                    szallitoEmelet = cegHDT.Ertek("Utca", Vezerlo.QuamenoDS.CEG[0].Utca);
+                    szallitoCim = cegHDT.Ertek("Utca", Vezerlo.QuamenoDS.CEG[0].Utca);
                     // The excise licence is only sent when the Veg flag is "J".
                     if (szamlaRow["Veg"] != DBNull.Value && szamlaRow["Veg"].ToString() == "J")
                         szallitoJovedeki = cegHDT.Ertek("Jovedeki", Vezerlo.QuamenoDS.CEG[0].Jovedeki);
@@ -521,7 +519,7 @@ namespace Quameno {
                         string vevoLepcsohaz = null;
                         string vevoEmelet = null;
                         string vevoAjto = null;
-                        string vevoKistelepules = null;
+                        string vevoHrsz = null;
 
                         if (kpVevoID == null)
                             kpVevoID = MyData.LekerdezesErtekInt(@"SELECT Ertek FROM SETUP WHERE SetupID = 41");
@@ -572,7 +570,7 @@ namespace Quameno {
                             szamlaRow["VevoNev"] = vevoHDT.ErtekTrim("VevoNev", szamlaRow["VevoNev"]);
                             szamlaRow["VevoNevF"] = vevoHDT.ErtekTrim("VevoNevF", szamlaRow["VevoNevF"]);
 
-                            if (!CimHistory(true, vevoHDT, ref szamlaRow, ref vevoHazszam, ref vevoEpulet, ref vevoEmelet, ref vevoLepcsohaz, ref vevoAjto, ref vevoKistelepules, ref hiba)) { XmlHiba(tmpSzamlaID); continue; }
+                            if (!CimHistory(true, vevoHDT, ref szamlaRow, ref vevoHazszam, ref vevoEpulet, ref vevoEmelet, ref vevoLepcsohaz, ref vevoAjto, ref vevoHrsz, ref hiba)) { XmlHiba(tmpSzamlaID); continue; }
                         }
 
                         // A tax number shorter than 8 or longer than 20 characters is dropped
@@ -594,7 +592,7 @@ namespace Quameno {
                         var supplierTaxNumberXElement = new XElement(xNamespaceData + "supplierTaxNumber", AdoszamXElement(supplierTaxNum));
 
                         var supplierAddressXElement = CimXElement(
-                            szallitoOrszagKod, szallitoIrsz, szallitoTelepules, szallitoTK, szallitoKozteruletTipus, hazszam, epulet, lepcsohaz, szint, ajto, kistelepules, szallitoEmelet
+                            szallitoOrszagKod, szallitoIrsz, szallitoTelepules, szallitoTK, szallitoKozteruletTipus, hazszam, epulet, lepcsohaz, szint, ajto, hrsz, szallitoCim
                         );
                         if (supplierAddressXElement == null) {
                             XmlHiba(tmpSzamlaID);
@@ -646,7 +644,7 @@ namespace Quameno {
                         // neither built nor checked.
                         if (customerVatStatus != CustomerVatStatusType.PRIVATE_PERSON) {
                             customerAddressXElement = CimXElement(
-                                szamlaRow["AbevKod"], szamlaRow["VarosIrsz"], szamlaRow["VarosNev"], szamlaRow["CsakNev"], szamlaRow["KoztertpNv"], vevoHazszam, vevoEpulet, vevoLepcsohaz, vevoEmelet, vevoAjto, vevoKistelepules, szamlaRow["Cim"]
+                                szamlaRow["AbevKod"], szamlaRow["VarosIrsz"], szamlaRow["VarosNev"], szamlaRow["CsakNev"], szamlaRow["KoztertpNv"], vevoHazszam, vevoEpulet, vevoLepcsohaz, vevoEmelet, vevoAjto, vevoHrsz, szamlaRow["Cim"]
                             );
                             if (customerAddressXElement == null) {
                                 XmlHiba(tmpSzamlaID);
@@ -672,8 +670,7 @@ namespace Quameno {
                                 exchangeRate = Convert.ToDecimal(szamlaRow["Arfolyam"]);
                             else if (Convert.ToDecimal(szamlaRow["Brutto"]) != 0 && szamlaRow["DevizaErt"] != DBNull.Value && Convert.ToDecimal(szamlaRow["DevizaErt"]) != 0)
                                 exchangeRate = Math.Round(Convert.ToDecimal(szamlaRow["Brutto"]) / Convert.ToDecimal(szamlaRow["DevizaErt"]), 6, MidpointRounding.AwayFromZero);
-                            var exchangeRateType = ExchangeRateType(exchangeRate);
-                            if (exchangeRateType == null) {
+                            if (ExchangeRateType(exchangeRate) == null) {
                                 XmlHiba(tmpSzamlaID);
                                 continue;
                             }
@@ -882,16 +879,16 @@ namespace Quameno {
                                 // The rate is turned into the VAT content of the gross amount,
                                 // rate / (1 + rate). Examples: 27/127 ≈ 0.2126 and 5/105 ≈ 0.0476.
                                 // Rates not listed here are kept unchanged.
-                                if (tmpDecimal.Value == Convert.ToDecimal(0.27))
-                                    tmpDecimal = Convert.ToDecimal(0.2126);
-                                else if (tmpDecimal.Value == Convert.ToDecimal(0.25))
-                                    tmpDecimal = Convert.ToDecimal(0.2);
-                                else if (tmpDecimal.Value == Convert.ToDecimal(0.2))
-                                    tmpDecimal = Convert.ToDecimal(0.1667);
-                                else if (tmpDecimal.Value == Convert.ToDecimal(0.18))
-                                    tmpDecimal = Convert.ToDecimal(0.1525);
-                                else if (tmpDecimal.Value == Convert.ToDecimal(0.05))
-                                    tmpDecimal = Convert.ToDecimal(0.0476);
+                                if (tmpDecimal.Value == 0.27m)
+                                    tmpDecimal = 0.2126m;
+                                else if (tmpDecimal.Value == 0.25m)
+                                    tmpDecimal = 0.2m;
+                                else if (tmpDecimal.Value == 0.2m)
+                                    tmpDecimal = 0.1667m;
+                                else if (tmpDecimal.Value == 0.18m)
+                                    tmpDecimal = 0.1525m;
+                                else if (tmpDecimal.Value == 0.05m)
+                                    tmpDecimal = 0.0476m;
                                 if (tmpInt2 != 1)
                                     lineGrossAmountHUF = Math.Round(lineGrossAmountNormal * exchangeRate, Convert.ToInt32(szamlaRow["ErtekT"]), MidpointRounding.AwayFromZero);
                             } else {
@@ -965,10 +962,9 @@ namespace Quameno {
                                 break;
                             }
 
-                            var tmpDecimalValueStr = tmpDecimal.Value.ToString();
                             // VAT groups are keyed by rate plus exemption code. Zero-rate lines
                             // with different exemption codes therefore get separate summary rows.
-                            var afaRovatKey = tmpDecimalValueStr + (mentesKod != null ? mentesKod.Value.ToString() : "");
+                            var afaRovatKey = tmpDecimal.Value.ToString() + (mentesKod != null ? mentesKod.Value.ToString() : "");
                             if (afaRovatok.ContainsKey(afaRovatKey)) {
                                 var ar = afaRovatok[afaRovatKey];
                                 ar.netto += lineNetAmount;
@@ -1043,7 +1039,7 @@ namespace Quameno {
                                 afaRovatok[s] = ar;
 
                                 var lineXElement = LineXElement(
-                                    invoiceCategory, lineNumber, kedvezmeny + "% kedvezmény", null, null, null, null, ei, "db", false, lineNetAmount, lineNetAmountHUF,
+                                    invoiceCategory, lineNumber, kedvezmeny + "% kedvezmény", null, null, null, null, 1, "db", false, lineNetAmount, lineNetAmountHUF,
                                     (invoiceCategory == InvoiceCategoryType.SIMPLIFIED) ? lineGrossAmountNormal : lineNetAmount, ar.itemChoiceType, ar.mentesKod, ar.szazalek, lineVatAmount, lineVatAmountHUF, lineGrossAmountNormal,
                                     lineGrossAmountHUF, lineModificationReference
                                 );
@@ -1100,7 +1096,7 @@ namespace Quameno {
                             linesXElement.AddFirst(new XElement(xNamespaceData + "mergedItemIndicator", false));
                             invoice.Add(linesXElement);
                         } else {
-                            afaRovatok.Add("27", new AfaRovat((invoiceCategory == InvoiceCategoryType.SIMPLIFIED) ? 0 : Convert.ToDecimal(0.27), (invoiceCategory == InvoiceCategoryType.SIMPLIFIED) ? ItemChoiceType2.vatContent : ItemChoiceType2.vatPercentage, 0, 0, 0, 0, 0, 0, null));
+                            afaRovatok.Add("27", new AfaRovat((invoiceCategory == InvoiceCategoryType.SIMPLIFIED) ? 0 : 0.27m, (invoiceCategory == InvoiceCategoryType.SIMPLIFIED) ? ItemChoiceType2.vatContent : ItemChoiceType2.vatPercentage, 0, 0, 0, 0, 0, 0, null));
                         }
 
                         var summaryNormal = new XElement(xNamespaceData + "summaryNormal");
@@ -1259,12 +1255,12 @@ namespace Quameno {
                         // number references are renumbered from that reference's starting value.
                         if (szlaHivList.Count > 1) {
                             XElement invoiceMain = new XElement(xNamespaceData + "invoiceMain");
-                            for (int ifa = 0; ifa < szlaHivList.Count; ifa++) {
+                            for (int szlaHivIdx = 0; szlaHivIdx < szlaHivList.Count; szlaHivIdx++) {
                                 var subInvoice = new XElement(invoice);
-                                if (ifa > 0) {
-                                    subInvoice.Element(xNamespaceData + "invoiceReference").ReplaceWith(InvoiceReferenceXElement(szlaHivList[ifa]));
-                                    if (szlaHivList[0].lineModificationReference != szlaHivList[ifa].lineModificationReference) {
-                                        var lmr = szlaHivList[ifa].lineModificationReference;
+                                if (szlaHivIdx > 0) {
+                                    subInvoice.Element(xNamespaceData + "invoiceReference").ReplaceWith(InvoiceReferenceXElement(szlaHivList[szlaHivIdx]));
+                                    if (szlaHivList[0].lineModificationReference != szlaHivList[szlaHivIdx].lineModificationReference) {
+                                        var lmr = szlaHivList[szlaHivIdx].lineModificationReference;
                                         var subInvoiceLines = subInvoice.Element(xNamespaceData + "invoiceLines");
                                         if (subInvoiceLines != null) {
                                             foreach (var subInvoiceLine in subInvoiceLines.Elements(xNamespaceData + "line")) {
@@ -1275,7 +1271,7 @@ namespace Quameno {
                                     }
                                 }
                                 invoiceMain.Add(new XElement(xNamespaceData + "batchInvoice",
-                                        new XElement(xNamespaceData + "batchIndex", ifa + 1),
+                                        new XElement(xNamespaceData + "batchIndex", szlaHivIdx + 1),
                                         subInvoice)
                                 );
                             }

@@ -126,11 +126,11 @@ namespace Quameno
                     row[cimveg] = historyDataTable.Ertek(cimveg, row[cimveg]);
                     if (row[cimveg].ToString().Trim() != "")
                     {
-                        decimal? iperel = null, iperrol = null;
+                        decimal? hazszamTol = null, hazszamIg = null;
                         // CimKiKodolas splits the stored text into a house-number range and
                         // address parts; a failure is logged against the invoice and stops address
                         // building with false.
-                        if (!MyUtility.CimKiKodolas(row[cimveg].ToString(), ref iperel, ref iperrol, ref epulet, ref emelet, ref lph, ref ajto, ref hrsz))
+                        if (!MyUtility.CimKiKodolas(row[cimveg].ToString(), ref hazszamTol, ref hazszamIg, ref epulet, ref emelet, ref lph, ref ajto, ref hrsz))
                         {
                             hiba = "Sikertelen cím kikódolás";
                             return false;
@@ -140,8 +140,8 @@ namespace Quameno
                         // upper value 14 gives "14".
                         if(hrsz==null)
                         {
-                            hsz = iperel.HasValue ? iperel.ToString() : "";
-                            if (iperrol.HasValue) hsz += (iperel.HasValue ? "-" : "") + iperrol.ToString();
+                            hsz = hazszamTol.HasValue ? hazszamTol.ToString() : "";
+                            if (hazszamIg.HasValue) hsz += (hazszamTol.HasValue ? "-" : "") + hazszamIg.ToString();
                         }
                     }
 
@@ -168,7 +168,7 @@ namespace Quameno
         {
             string hibak = "";
             int sor = 1;
-            int s = 0;
+            int elozoMelyseg = 0;
             XmlReaderSettings settings = new XmlReaderSettings();
             settings.ValidationType = ValidationType.Schema;
             // Every schema string is added with a null target namespace, so each schema's own
@@ -191,7 +191,7 @@ namespace Quameno
                 // Counts element starts, and end tags only when the depth changes, so the number
                 // prefixed to each validation message is an estimate of the line in the
                 // pretty-printed XML, not an exact reader line number.
-                if (xmlReader.NodeType == XmlNodeType.Element || xmlReader.NodeType == XmlNodeType.EndElement && xmlReader.Depth != s) { sor++; s = xmlReader.Depth; }
+                if (xmlReader.NodeType == XmlNodeType.Element || xmlReader.NodeType == XmlNodeType.EndElement && xmlReader.Depth != elozoMelyseg) { sor++; elozoMelyseg = xmlReader.Depth; }
                 if (xmlReader.Name == "szamla" && xmlReader.IsStartElement())
                     esemenyListBox.Items.Add("XML ellenőrzés");
             }

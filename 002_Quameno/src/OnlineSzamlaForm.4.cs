@@ -350,13 +350,13 @@ namespace Quameno
                     // Error replies still carry an XML body, which is returned so the caller can
                     // parse GeneralErrorResponse. With no response at all (for example a timeout),
                     // ex.Response is null and the outer catch sets hiba.
-                    HttpWebResponse httpResponse1 = (HttpWebResponse)ex.Response;
-                    switch (httpResponse1.StatusCode)
+                    HttpWebResponse hibaHttpResponse = (HttpWebResponse)ex.Response;
+                    switch (hibaHttpResponse.StatusCode)
                     {
                         case HttpStatusCode.BadRequest: break;// HTTP 400 is dispatched when the system was not able to process the incoming request
                         case HttpStatusCode.InternalServerError: break;// HTTP 500 is dispatched when the application on NAV side had an error during the processing of the request
                     }
-                    using (Stream stream = httpResponse1.GetResponseStream())
+                    using (Stream stream = hibaHttpResponse.GetResponseStream())
                     {
 #pragma warning disable S3966 // Objects should not be disposed more than once
                         using (var reader = new StreamReader(stream))
@@ -375,7 +375,7 @@ namespace Quameno
         /// <summary>
         /// Számla beküldés
         /// </summary>
-        private HibaTipus SzamlaBekuld(byte[] encodedEchangeToken)
+        private HibaTipus SzamlaBekuld(byte[] encodedExchangeToken)
         {
             hiba = null;
             transactionId = null;
@@ -392,7 +392,7 @@ namespace Quameno
             encryptAlg.Mode = CipherMode.ECB;
             encryptAlg.Padding = PaddingMode.PKCS7;
             using ICryptoTransform decryptor = encryptAlg.CreateDecryptor();
-            byte[] decodedEchangeToken = decryptor.TransformFinalBlock(encodedEchangeToken, 0, encodedEchangeToken.Length);
+            byte[] decodedExchangeToken = decryptor.TransformFinalBlock(encodedExchangeToken, 0, encodedExchangeToken.Length);
 
             int? onlineSzID = null;
             string requestId = "";
@@ -443,7 +443,7 @@ namespace Quameno
             // .Value throws.
             XDocument requestXDocument = new XDocument(new XDeclaration("1.0", "UTF-8", null),
                 FejlecXElement("ManageInvoiceRequest", onlineSzID.Value.ToString(), requestId,
-                new XElement(xNamespaceApi + "exchangeToken", Encoding.UTF8.GetString(decodedEchangeToken)),
+                new XElement(xNamespaceApi + "exchangeToken", Encoding.UTF8.GetString(decodedExchangeToken)),
                 invoiceOperationsXElement));
 
             if (!MyData.KarbantartasBool(@"UPDATE ONLINESZ SET SendXml = ? WHERE OnLineSzID = ?",
@@ -549,8 +549,8 @@ namespace Quameno
                 return LogHiba(HibaTipus.Ujra, "Sikertelen számla státusz lekérés bejegyzés");
 
             XDocument requestXDocument = new XDocument(new XDeclaration("1.0", "UTF-8", null),
-                new XElement(FejlecXElement("QueryTransactionStatusRequest", onlineSzID.Value.ToString(), "",
-                new XElement(xNamespaceApi + "transactionId", transactionId)))
+                FejlecXElement("QueryTransactionStatusRequest", onlineSzID.Value.ToString(), "",
+                new XElement(xNamespaceApi + "transactionId", transactionId))
             );
 
             if (!MyData.KarbantartasBool(@"UPDATE ONLINESZ SET SendXml = ? WHERE OnLineSzID = ?",
@@ -590,25 +590,25 @@ namespace Quameno
                 HibaTipus rendben = HibaTipus.Rendben;
                 foreach (ProcessingResultType prt in qtsr.processingResults.processingResult)
                 {
-                    int? szamlaID2 = null;
+                    int? eredmenySzamlaID = null;
                     int szamlaIdIndex = 0;
                     if (onlineSzamlaXMLList.Count > 0)
-                        szamlaID2 = onlineSzamlaXMLList[prt.index - 1].szamlaID;
+                        eredmenySzamlaID = onlineSzamlaXMLList[prt.index - 1].szamlaID;
                     else
                     {
                         for (int i = 0; i < szamlaKeresek.Count; i++)
                         {
-                            // If no entry matches, szamlaID2 stays null and that result is
+                            // If no entry matches, eredmenySzamlaID stays null and that result is
                             // skipped.
                             if (szamlaKeresek[i].transactionId == transactionId && szamlaKeresek[i].index == prt.index)
                             {
-                                szamlaID2 = szamlaKeresek[i].szamlaID;
+                                eredmenySzamlaID = szamlaKeresek[i].szamlaID;
                                 szamlaIdIndex = i;
                                 break;
                             }
                         }
                     }
-                    if (szamlaID2 != null)
+                    if (eredmenySzamlaID != null)
                     {
                         bool isInvoiceNumberNotUnique = false;
                         string sikeresStatusz = "";
@@ -623,9 +623,9 @@ namespace Quameno
                                     {
                                         isInvoiceNumberNotUnique = true;
                                         if (onlineSzamlaXMLList.Count > 0)
-                                            szamlaKeresek.Add(new SzamlaKer(szamlaID2.Value, null, 0, true));
+                                            szamlaKeresek.Add(new SzamlaKer(eredmenySzamlaID.Value, null, 0, true));
                                         else
-                                            szamlaKeresek[szamlaIdIndex] = new SzamlaKer(szamlaID2.Value, null, szamlaKeresek[szamlaIdIndex].index, true);
+                                            szamlaKeresek[szamlaIdIndex] = new SzamlaKer(eredmenySzamlaID.Value, null, szamlaKeresek[szamlaIdIndex].index, true);
                                     }
                                 }
                                 // Any other rejection is final, so the query for it is done.
@@ -658,7 +658,7 @@ namespace Quameno
                         }
                         if (!isInvoiceNumberNotUnique)
                         {
-                            if (!MyData.KarbantartasBool(@"UPDATE ONLINEST SET OnSzlaStat = ? WHERE SzamlaID = ?", sikeresStatusz[0], szamlaID2))
+                            if (!MyData.KarbantartasBool(@"UPDATE ONLINEST SET OnSzlaStat = ? WHERE SzamlaID = ?", sikeresStatusz[0], eredmenySzamlaID))
                                 hiba += (hiba != null ? "\n" : "") + "Sikertelen \"" + sikeresStatusz + "\" számla státusz bejegyzés";
                             // Related invoices are sent only once this invoice reaches a final
                             // state, DONE or ABORTED.

@@ -195,9 +195,9 @@ namespace Quameno
             hiba = null;
             int? index;
             QueryInvoiceDataResponse szamlaResponse = null;
-            // szamlaStatus holds the invoice number Szszam, found only if the invoice has an
+            // szszam holds the invoice number Szszam, found only if the invoice has an
             // ONLINEST row.
-            string szamlaStatus = MyData.LekerdezesErtek(@"
+            string szszam = MyData.LekerdezesErtek(@"
                 SELECT SZAMLAK.Szszam
                 FROM ONLINEST
                      INNER JOIN SZAMLAK ON SZAMLAK.SzamlaID = ONLINEST.SzamlaID
@@ -205,7 +205,7 @@ namespace Quameno
 
             // Without an ONLINEST row there is nothing to query, so the run stops instead of
             // retrying.
-            if (szamlaStatus == null)
+            if (szszam == null)
                 return LogHiba(HibaTipus.Kilep, "Nem azonosítható online számla");
 
             //Online számla leíró felvitele
@@ -226,7 +226,7 @@ namespace Quameno
                     //------------------------------------------------
 
                     new XElement(xNamespaceApi + "invoiceNumberQuery",
-                        new XElement(xNamespaceApi + "invoiceNumber", szamlaStatus.Trim()),
+                        new XElement(xNamespaceApi + "invoiceNumber", szszam.Trim()),
                         new XElement(xNamespaceApi + "invoiceDirection", InvoiceDirectionType.OUTBOUND)
                     )
                 )
@@ -241,7 +241,7 @@ namespace Quameno
             if (!XMLEllenorzes(szamlakXML, Properties.Resources.common, Properties.Resources.invoiceBase, Properties.Resources.invoiceApi, Properties.Resources.invoiceData))
                 return LogHiba(HibaTipus.Kilep, "Hiba a számla lekérés XML struktúrában");
 
-            string hibaCode = null;
+            string funcCode = null;
             string returnString = PostXMLData(new Uri(https + "queryInvoiceData"), szamlakXML);
             bool lekerteVoltASzamla = false;
 
@@ -256,7 +256,7 @@ namespace Quameno
                         szamlaResponse = (QueryInvoiceDataResponse)szamlakSerializer.Deserialize(szamlakReader);
                         // Only the first character of the funcCode enum name is kept for the
                         // FuncCode column.
-                        hibaCode = szamlaResponse.result.funcCode.ToString()[0].ToString();
+                        funcCode = szamlaResponse.result.funcCode.ToString()[0].ToString();
 
                         if (szamlaResponse.invoiceDataResult != null)
                         {
@@ -274,7 +274,7 @@ namespace Quameno
                         }
                     }
                     else
-                        HibaKezel(szamlakReader, "számla lekérés", ref hibaCode, ref hiba);
+                        HibaKezel(szamlakReader, "számla lekérés", ref funcCode, ref hiba);
                 }
             }
             else
@@ -283,7 +283,7 @@ namespace Quameno
             // The reply is recorded even on failure. When the post failed, the error text in hiba
             // is stored in its place.
             if (!MyData.KarbantartasBool("UPDATE ONLINESZ SET ReceiveXML = ?, FuncCode = ? WHERE OnLineSzID = ?",
-                returnString, hibaCode, index))
+                returnString, funcCode, index))
                 return LogHiba(HibaTipus.Ujra, (hiba != null ? hiba + "\n" : "") + "Sikertelen számla státusz lekérés válasz bejegyzés");
 
             if (szamlaResponse == null)
@@ -321,33 +321,33 @@ namespace Quameno
             }
 
             //Számla küldés xml összeállítás
-            XDocument szamlaXML = new XDocument(new XDeclaration("1.0", "UTF-8", null),
-                new XElement(FejlecXElement("QueryTaxpayerRequest", index.Value.ToString(), "",
+            XDocument adozoXML = new XDocument(new XDeclaration("1.0", "UTF-8", null),
+                FejlecXElement("QueryTaxpayerRequest", index.Value.ToString(), "",
 
                     //------------------------------------------------
                     // Body
                     //------------------------------------------------
 
                     new XElement(xNamespaceApi + "taxNumber", adoszam)
-                ))
+                )
             );
 
-            if (!MyData.KarbantartasBool("UPDATE ONLINESZ SET SendXml = ? WHERE OnLineSzID = ?", szamlaXML.ToString(), index))
+            if (!MyData.KarbantartasBool("UPDATE ONLINESZ SET SendXml = ? WHERE OnLineSzID = ?", adozoXML.ToString(), index))
             {
                 hiba = "Sikertelen adózó lekérdezés küldés XML bejegyzés";
                 return null;
             }
 
             //XML ellenőrzés a bejegyzés miatt
-            if (!XMLEllenorzes(szamlaXML, Properties.Resources.common, Properties.Resources.invoiceBase, Properties.Resources.invoiceApi, Properties.Resources.invoiceData))
+            if (!XMLEllenorzes(adozoXML, Properties.Resources.common, Properties.Resources.invoiceBase, Properties.Resources.invoiceApi, Properties.Resources.invoiceData))
             {
                 hiba = "Hiba az adózó lekérdezés XML struktúrában";
                 return null;
             }
 
             QueryTaxpayerResponse adozoResponse = null;
-            string result = null;
-            string returnString = PostXMLData(new Uri(https + "queryTaxpayer"), szamlaXML);
+            string funcCode = null;
+            string returnString = PostXMLData(new Uri(https + "queryTaxpayer"), adozoXML);
 
             if (hiba == null)
             {
@@ -358,10 +358,10 @@ namespace Quameno
                     if (adozoSerializer.CanDeserialize(adozoReader))
                     {
                         adozoResponse = (QueryTaxpayerResponse)adozoSerializer.Deserialize(adozoReader);
-                        result = adozoResponse.result.funcCode.ToString()[0].ToString();
+                        funcCode = adozoResponse.result.funcCode.ToString()[0].ToString();
                     }
                     else
-                        HibaKezel(adozoReader, "adózó lekérdezés", ref result, ref hiba);
+                        HibaKezel(adozoReader, "adózó lekérdezés", ref funcCode, ref hiba);
                 }
             }
             else
@@ -369,7 +369,7 @@ namespace Quameno
 
 
             if (!MyData.KarbantartasBool("UPDATE ONLINESZ SET ReceiveXML = ?, FuncCode = ? WHERE OnLineSzID = ?",
-                returnString, result, index))
+                returnString, funcCode, index))
             {
                 // Appends to any error already in hiba instead of replacing it.
                 hiba += (hiba != null ? "\n" : "") + "Sikertelen adózó lekérdezés válasz bejegyzés";

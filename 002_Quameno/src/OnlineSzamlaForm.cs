@@ -255,8 +255,7 @@ namespace Quameno {
         private void OnlineSzamlaXMLGeneralas() {
             folyamatTipus = FolyamatTipus.XMLGeneral;
             if (Ping()) {
-                HibaTipus hiba = OnlineSzamlaXMLGeneral();
-                switch (hiba) {
+                switch (OnlineSzamlaXMLGeneral()) {
                     case HibaTipus.Kilep:
                         // Only close if no other step changed folyamatTipus during generation;
                         // otherwise the later step owns the form's lifetime.
@@ -281,7 +280,7 @@ namespace Quameno {
                                         // and does not stop sending.
                                         Process.Start(Application.StartupPath + "\\" + Process.GetCurrentProcess().ProcessName + ".exe",
                                         @"-operation:""queryInvoiceStatus"" -test:" + (teszt ? "1" : "0") + @" -server:""" + server + @""" -database:""" + adatbazis + @""" -invoiceBook:" + tombID +
-                                        @" -transactionID:""" + transactionID + @""" -wait:" + 10.ToString());
+                                        @" -transactionID:""" + transactionID + @""" -wait:10");
                                     } catch (Exception eex) {
                                         LogHiba(HibaTipus.Rendben, eex.Message);
                                     }
@@ -347,7 +346,7 @@ namespace Quameno {
                         try {
                                 Process.Start(Application.StartupPath + "\\" + Process.GetCurrentProcess().ProcessName + ".exe",
                                                                     @"-operation:""queryInvoiceStatus"" -test:" + (teszt ? "1" : "0") + @" -server:""" + server + @""" -database:""" + adatbazis + @""" -invoiceBook:" + tombID +
-                                                                    @" -transactionID:""" + transactionId + @""" -wait:" + 10.ToString());
+                                                                    @" -transactionID:""" + transactionId + @""" -wait:10");
                         } catch (Exception eex) {
                             LogHiba(HibaTipus.Rendben, eex.Message);
                         }
