@@ -32,13 +32,11 @@ namespace Quameno {
         /// Each click opens a new non-modal engine window, and earlier ones stay open.
         /// </summary>
         private void motorToolStripMenuItem_Click(object sender, System.EventArgs e) {
-            Quameno.WFmotorForm wf=new Quameno.WFmotorForm();
-            wf.Show();
+            new Quameno.WFmotorForm().Show();
         }
 
         private void folyamataimToolStripMenuItem_Click(object sender, System.EventArgs e) {
-            WFUserForm wfuf = new WFUserForm();
-            wfuf.Show();
+            new WFUserForm().Show();
         }
         #endregion
 

@@ -20,7 +20,7 @@ namespace Quameno {
     private Quameno.MyButton rendbenButton;
     private Quameno.MyLabel labelNextUser;
     private Quameno.MyTextBox textBoxNextUserName;
-    private Quameno.MyLabel myLabel1;
+    private Quameno.MyLabel labelRiasztasiIdo;
     private Quameno.MyDateTimePicker dateTimePickerAlertTime;
     private Quameno.MyLabel labelHatarido;
     private Quameno.MyDateTimePicker datePickerTimeLimit;
@@ -131,7 +131,7 @@ namespace Quameno {
             this.rendbenButton = new Quameno.MyButton(this.components);
             this.labelNextUser = new Quameno.MyLabel(this.components);
             this.textBoxNextUserName = new Quameno.MyTextBox(this.components);
-            this.myLabel1 = new Quameno.MyLabel(this.components);
+            this.labelRiasztasiIdo = new Quameno.MyLabel(this.components);
             this.dateTimePickerAlertTime = new Quameno.MyDateTimePicker(this.components);
             this.labelHatarido = new Quameno.MyLabel(this.components);
             this.datePickerTimeLimit = new Quameno.MyDateTimePicker(this.components);
@@ -209,20 +209,20 @@ namespace Quameno {
             this.textBoxNextUserName.TabIndex = 13;
             this.textBoxNextUserName.ToolTip = "";
             // 
-            // myLabel1
+            // labelRiasztasiIdo
             // 
-            this.myLabel1.AutoSize = true;
-            this.myLabel1.BackColor = System.Drawing.Color.Transparent;
-            this.myLabel1.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
-            this.myLabel1.Hivatkozas = false;
-            this.myLabel1.Location = new System.Drawing.Point(40, 119);
-            this.myLabel1.Margin = new System.Windows.Forms.Padding(1);
-            this.myLabel1.MyText = "Riasztási idő";
-            this.myLabel1.Name = "myLabel1";
-            this.myLabel1.Size = new System.Drawing.Size(83, 16);
-            this.myLabel1.TabIndex = 16;
-            this.myLabel1.Text = "Riasztási idő";
-            this.myLabel1.ToolTip = "";
+            this.labelRiasztasiIdo.AutoSize = true;
+            this.labelRiasztasiIdo.BackColor = System.Drawing.Color.Transparent;
+            this.labelRiasztasiIdo.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
+            this.labelRiasztasiIdo.Hivatkozas = false;
+            this.labelRiasztasiIdo.Location = new System.Drawing.Point(40, 119);
+            this.labelRiasztasiIdo.Margin = new System.Windows.Forms.Padding(1);
+            this.labelRiasztasiIdo.MyText = "Riasztási idő";
+            this.labelRiasztasiIdo.Name = "labelRiasztasiIdo";
+            this.labelRiasztasiIdo.Size = new System.Drawing.Size(83, 16);
+            this.labelRiasztasiIdo.TabIndex = 16;
+            this.labelRiasztasiIdo.Text = "Riasztási idő";
+            this.labelRiasztasiIdo.ToolTip = "";
             // 
             // dateTimePickerAlertTime
             // 
@@ -306,7 +306,7 @@ namespace Quameno {
             this.Controls.Add(this.pictureFindUser);
             this.Controls.Add(this.labelNextUser);
             this.Controls.Add(this.textBoxNextUserName);
-            this.Controls.Add(this.myLabel1);
+            this.Controls.Add(this.labelRiasztasiIdo);
             this.Controls.Add(this.dateTimePickerAlertTime);
             this.Controls.Add(this.labelHatarido);
             this.Controls.Add(this.datePickerTimeLimit);

@@ -22,7 +22,7 @@ namespace Quameno
             this.kovetkezoHetButton = new MyButton(this.components);
             this.elozoHetButton = new MyButton(this.components);
             this.nap7Label = new MyLabel(this.components);
-            this.nap6label = new MyLabel(this.components);
+            this.nap6Label = new MyLabel(this.components);
             this.nap5Label = new MyLabel(this.components);
             this.nap4Label = new MyLabel(this.components);
             this.nap3Label = new MyLabel(this.components);
@@ -116,22 +116,22 @@ namespace Quameno
             this.nap7Label.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
             this.nap7Label.ToolTip = "";
             // 
-            // nap6label
+            // nap6Label
             // 
-            this.nap6label.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
-            this.nap6label.BackColor = System.Drawing.Color.Transparent;
-            this.nap6label.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
-            this.nap6label.Hivatkozas = false;
-            this.nap6label.ImeMode = System.Windows.Forms.ImeMode.NoControl;
-            this.nap6label.Location = new System.Drawing.Point(882, 131);
-            this.nap6label.Margin = new System.Windows.Forms.Padding(1);
-            this.nap6label.MyText = "Nap 6";
-            this.nap6label.Name = "nap6label";
-            this.nap6label.Size = new System.Drawing.Size(120, 16);
-            this.nap6label.TabIndex = 31;
-            this.nap6label.Text = "Nap 6";
-            this.nap6label.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            this.nap6label.ToolTip = "";
+            this.nap6Label.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+            this.nap6Label.BackColor = System.Drawing.Color.Transparent;
+            this.nap6Label.Font = new System.Drawing.Font("Arial", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
+            this.nap6Label.Hivatkozas = false;
+            this.nap6Label.ImeMode = System.Windows.Forms.ImeMode.NoControl;
+            this.nap6Label.Location = new System.Drawing.Point(882, 131);
+            this.nap6Label.Margin = new System.Windows.Forms.Padding(1);
+            this.nap6Label.MyText = "Nap 6";
+            this.nap6Label.Name = "nap6Label";
+            this.nap6Label.Size = new System.Drawing.Size(120, 16);
+            this.nap6Label.TabIndex = 31;
+            this.nap6Label.Text = "Nap 6";
+            this.nap6Label.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.nap6Label.ToolTip = "";
             // 
             // nap5Label
             // 
@@ -356,7 +356,7 @@ namespace Quameno
             this.Controls.Add(this.magassagTrackBar);
             this.Controls.Add(this.hetNumericUpDown);
             this.Controls.Add(this.nap7Label);
-            this.Controls.Add(this.nap6label);
+            this.Controls.Add(this.nap6Label);
             this.Controls.Add(this.nap5Label);
             this.Controls.Add(this.nap4Label);
             this.Controls.Add(this.nap3Label);
@@ -367,7 +367,7 @@ namespace Quameno
             this.Controls.Add(this.dayView);
             this.Name = "WNaptarForm";
             this.Text = "Form1";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.WNaptarForm_Load);
             ((System.ComponentModel.ISupportInitialize)(this.hetNumericUpDown)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.magassagTrackBar)).EndInit();
             this.ResumeLayout(false);
@@ -379,7 +379,7 @@ namespace Quameno
         private MyButton elozoHetButton;
         private MyButton kovetkezoHetButton;
         private MyLabel nap7Label;
-        private MyLabel nap6label;
+        private MyLabel nap6Label;
         private MyLabel nap5Label;
         private MyLabel nap4Label;
         private MyLabel nap3Label;

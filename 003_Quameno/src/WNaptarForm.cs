@@ -20,13 +20,13 @@ namespace Quameno
             InitializeComponent();
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void WNaptarForm_Load(object sender, EventArgs e)
         {
             CultureInfo culture = new CultureInfo("hu-HU", false);
             culture.DateTimeFormat.Calendar = geCal;
             // Days back to Monday: (DayOfWeek + 6) % 7 maps Monday to 0 and Sunday to 6, so on a
             // Sunday the view starts six days earlier.
-            dayView.StartDate = DateTime.Today.Date.AddDays(-((Convert.ToInt32(DateTime.Today.Date.DayOfWeek) + 6) % 7));
+            dayView.StartDate = DateTime.Today.AddDays(-((Convert.ToInt32(DateTime.Today.DayOfWeek) + 6) % 7));
 
             NaptarFrissit();
 
@@ -59,7 +59,7 @@ namespace Quameno
             nap3Label.Text = dayView.StartDate.AddDays(2).ToShortDateString();
             nap4Label.Text = dayView.StartDate.AddDays(3).ToShortDateString();
             nap5Label.Text = dayView.StartDate.AddDays(4).ToShortDateString();
-            nap6label.Text = dayView.StartDate.AddDays(5).ToShortDateString();
+            nap6Label.Text = dayView.StartDate.AddDays(5).ToShortDateString();
             nap7Label.Text = dayView.StartDate.AddDays(6).ToShortDateString();
 
             // The FirstDay rule with Monday counts the week holding January 1 as week 1, matching

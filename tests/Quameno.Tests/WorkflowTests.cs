@@ -300,7 +300,7 @@ namespace Quameno.Tesztek
             while (hetfo.DayOfWeek != DayOfWeek.Monday) hetfo = hetfo.AddDays(-1);
             Assert.Equal(hetfo, nap.StartDate);
             Assert.Equal(Enumerable.Range(0, 7).Select(i => hetfo.AddDays(i).ToShortDateString()),
-                new[] { "nap1Label", "nap2Label", "nap3Label", "nap4Label", "nap5Label", "nap6label", "nap7Label" }.Select(n => Elem<Label>(naptar, n).Text));
+                new[] { "nap1Label", "nap2Label", "nap3Label", "nap4Label", "nap5Label", "nap6Label", "nap7Label" }.Select(n => Elem<Label>(naptar, n).Text));
 
             Kattint(Elem<Button>(naptar, "kovetkezoHetButton"));
             Assert.Equal(hetfo.AddDays(7), nap.StartDate);

@@ -79,7 +79,7 @@ namespace Quameno.MyTools
             // This overload never applies a length limit. Byte range is enforced later, by
             // byte.TryParse.
             if (UresVagyNull(szam, null, hibaElo, ref hiba)) return false;
-            return TipusEllenoriz(typeof(byte), szam, false, minErtek == null ? (decimal?)null : (decimal?)minErtek, maxErtek == null ? (decimal?)null : (decimal?)maxErtek, hibaElo, ref hiba);
+            return TipusEllenoriz(typeof(byte), szam, false, minErtek, maxErtek, hibaElo, ref hiba);
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace Quameno.MyTools
             // Null here means the value was empty and empty is allowed, so nothing more needs
             // checking.
             if (szam == null) return true;
-            return TipusEllenoriz(typeof(byte), szam, false, minErtek == null ? (decimal?)null : (decimal?)minErtek, maxErtek == null ? (decimal?)null : (decimal?)maxErtek, hibaElo, ref hiba);
+            return TipusEllenoriz(typeof(byte), szam, false, minErtek, maxErtek, hibaElo, ref hiba);
         }
         
         /// <summary>
@@ -137,7 +137,7 @@ namespace Quameno.MyTools
         public static bool Int16Tipus(object szam, bool lehetNegativ, int? maxHossz, short? minErtek, short? maxErtek, string hibaElo, ref string hiba)
         {
             if (UresVagyNull(szam, maxHossz, hibaElo, ref hiba)) return false;
-            return TipusEllenoriz(typeof(Int16), szam, lehetNegativ, minErtek == null ? (decimal?)null : (decimal?)minErtek, maxErtek == null ? (decimal?)null : (decimal?)maxErtek, hibaElo, ref hiba);
+            return TipusEllenoriz(typeof(Int16), szam, lehetNegativ, minErtek, maxErtek, hibaElo, ref hiba);
         }
 
         /// <summary>
@@ -159,7 +159,7 @@ namespace Quameno.MyTools
             // any comparison.
             if (UresVagyNullLehetUres(ref szam, null, hibaElo, ref hiba)) return false;
             if (szam == null) return true;
-            return TipusEllenoriz(typeof(Int16), szam, lehetNegativ, minErtek == null ? (decimal?)null : (decimal?)minErtek, maxErtek == null ? (decimal?)null : (decimal?)maxErtek, hibaElo, ref hiba);
+            return TipusEllenoriz(typeof(Int16), szam, lehetNegativ, minErtek, maxErtek, hibaElo, ref hiba);
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace Quameno.MyTools
         public static bool Int32Tipus(object szam, bool lehetNegativ, int? maxHossz, int? minErtek, int? maxErtek, string hibaElo, ref string hiba)
         {
             if (UresVagyNull(szam, maxHossz, hibaElo, ref hiba)) return false;
-            return TipusEllenoriz(typeof(int), szam, lehetNegativ, minErtek == null ? (decimal?)null : (decimal?)minErtek, maxErtek == null ? (decimal?)null : (decimal?)maxErtek, hibaElo, ref hiba);
+            return TipusEllenoriz(typeof(int), szam, lehetNegativ, minErtek, maxErtek, hibaElo, ref hiba);
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace Quameno.MyTools
         {
             if (UresVagyNullLehetUres(ref szam, null, hibaElo, ref hiba)) return false;
             if (szam == null) return true;
-            return TipusEllenoriz(typeof(int), szam, lehetNegativ, minErtek == null ? (decimal?)null : (decimal?)minErtek, maxErtek == null ? (decimal?)null : (decimal?)maxErtek, hibaElo, ref hiba);
+            return TipusEllenoriz(typeof(int), szam, lehetNegativ, minErtek, maxErtek, hibaElo, ref hiba);
         }
         
         /// <summary>
@@ -435,7 +435,7 @@ namespace Quameno.MyTools
                 SqlDecimal numeric = new SqlDecimal(Ertek);
                 // The decimal keeps the scale written in the text. For "123.450", Scale is 3 and
                 // Precision is 6, so there are 3 integer digits.
-                int NumericTizedesek = Convert.ToInt32(numeric.Scale);
+                int NumericTizedesek = numeric.Scale;
                 // When maxTizedes is null this comparison is false, so there is no limit on
                 // decimals. The same applies to maxEgesz below.
                 if (NumericTizedesek > maxTizedes)
@@ -443,7 +443,7 @@ namespace Quameno.MyTools
                     hiba = hibaElo + " túl sok tizedes";
                     return false;
                 }
-                int NumericEgeszek = Convert.ToInt32(numeric.Precision) - Convert.ToInt32(numeric.Scale);
+                int NumericEgeszek = numeric.Precision - numeric.Scale;
                 if (NumericEgeszek > maxEgesz)
                 {
                     hiba = hibaElo + " túl sok egész";
