@@ -4,8 +4,8 @@
 #   bash run.sh Quameno -server:localhost -database:Quameno -user:1
 cd "$(dirname "$0")"
 case "$1" in
-  OnlineSzamla) EXE=002_Quameno/bin/Debug/net48/OnlineSzamla.exe ;;
-  Quameno) EXE=003_Quameno/bin/Debug/net48/Quameno.exe ;;
+  OnlineSzamla) EXE=OnlineSzamla/bin/Debug/net48/OnlineSzamla.exe ;;
+  Quameno) EXE=Quameno/bin/Debug/net48/Quameno.exe ;;
   *) echo "usage: bash run.sh OnlineSzamla|Quameno -option:value ..."; exit 2 ;;
 esac
 shift

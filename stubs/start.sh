@@ -1,7 +1,7 @@
 #!/bin/bash
 # Starts this machine's stand-ins (see README): the Kerberos KDC (Windows sign-in) with a ticket,
 # the SQL Server stand-in on 127.0.0.1:1433 (database files in stubs/run/tds; the Quameno
-# database is made from 001_Quameno/Database/Quameno.sql when missing), the NAV Online Invoice
+# database is made from Kozos/Database/Quameno.sql when missing), the NAV Online Invoice
 # stand-in on 127.0.0.1:8081 and the SMTP debugging server on 127.0.0.1:8025; with no DISPLAY, one
 # Xvfb display for the programs and the processes they start (it outlives them).
 # Writes stubs/run/env.sh (what the programs need in their environment); stubs/stop.sh stops all.
@@ -17,7 +17,7 @@ if [ -z "${DISPLAY:-}" ]; then
   echo "export DISPLAY=:$(cat run/xvfb.display)" >> run/env.sh
 fi
 . run/env.sh
-[ -f run/tds/Quameno.db ] || python3 tds/tds_server.py --data "$STUBS/run/tds" --load Quameno ../001_Quameno/Database/Quameno.sql > run/load.log 2>&1
+[ -f run/tds/Quameno.db ] || python3 tds/tds_server.py --data "$STUBS/run/tds" --load Quameno ../Kozos/Database/Quameno.sql > run/load.log 2>&1
 python3 tds/tds_server.py --data "$STUBS/run/tds" > run/tds.log 2>&1 & echo $! > run/tds.pid
 python3 nav/navstub.py 8081 > run/nav.log 2>&1 & echo $! > run/nav.pid
 python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:8025 > run/smtp.log 2>&1 & echo $! > run/smtp.pid

@@ -1,5 +1,5 @@
 # Stand-in for the NAV Online Invoice service (Online Számla, API 3.0), for this machine only.
-# OnlineSzamla (002_Quameno) posts its XML requests here instead of the tax authority's hosts.
+# OnlineSzamla posts its XML requests here instead of the tax authority's hosts.
 # It listens on 127.0.0.1 only and does the service's work on what it is sent: checks the
 # technical users of users.json (login, SHA-512 password hash, SHA3-512 request signature), hands
 # out exchange tokens encrypted with the user's exchange key (AES-128-ECB, valid 300 s, used once),

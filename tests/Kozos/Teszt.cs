@@ -17,8 +17,8 @@ namespace Quameno.Tesztek
     {
         public static readonly string Gyoker = GyokerKeres();
 
-        public static string OnlineSzamlaExe { get { return Path.Combine(Gyoker, "002_Quameno", "bin", "Debug", "net48", "OnlineSzamla.exe"); } }
-        public static string QuamenoExe { get { return Path.Combine(Gyoker, "003_Quameno", "bin", "Debug", "net48", "Quameno.exe"); } }
+        public static string OnlineSzamlaExe { get { return Path.Combine(Gyoker, "OnlineSzamla", "bin", "Debug", "net48", "OnlineSzamla.exe"); } }
+        public static string QuamenoExe { get { return Path.Combine(Gyoker, "Quameno", "bin", "Debug", "net48", "Quameno.exe"); } }
 
         static string GyokerKeres()
         {
@@ -34,7 +34,7 @@ namespace Quameno.Tesztek
         {
             // A régi adatbázisfájlhoz kötött kapcsolatok ne maradjanak a poolban.
             System.Data.SqlClient.SqlConnection.ClearAllPools();
-            string sql = File.ReadAllText(Path.Combine(Gyoker, "001_Quameno", "Database", "Quameno.sql"));
+            string sql = File.ReadAllText(Path.Combine(Gyoker, "Kozos", "Database", "Quameno.sql"));
             foreach (string f in adatFajlok) sql += "\nGO\n" + File.ReadAllText(Path.Combine(Gyoker, "tests", "data", f));
             string tmp = Path.GetTempFileName();
             File.WriteAllText(tmp, sql);

@@ -1,5 +1,5 @@
--- Quameno adatbázis: a táblák és oszlopok, amelyeket a programok (OnlineSzamla: 002_Quameno,
--- Quameno munkafolyamat kliens: 003_Quameno, közös könyvtár: 001_Quameno) használnak.
+-- Quameno adatbázis: a táblák és oszlopok, amelyeket a programok (OnlineSzamla, a Quameno
+-- munkafolyamat kliens és a közös könyvtár, Kozos) használnak.
 -- Kulcsok: IDENTITY(1,1) ott, ahol a program maga szúr be sort és az új azonosítót olvassa
 -- (MyData.Insert: SCOPE_IDENTITY) vagy kulcs nélkül szúr be; a törzsadatok kulcsát a felvevő
 -- program adja. Pénzösszegek decimal(18,2), mennyiségek és egységárak decimal(18,4), logikai
